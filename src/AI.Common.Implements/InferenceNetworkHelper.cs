@@ -257,7 +257,7 @@ namespace AI.Common.Implements
 
                 int confSize = Marshal.SizeOf(typeof(Single));
                 float[] data = new float[netImgInputArea];
-                if (axisOrder == EnumAxisOrder.HeightWidthClass)
+                if (axisOrder == EnumAxisOrder.CHW)
                 {
                     Buffer.BlockCopy(detectedResults, modelLabelIndex * netImgInputArea * confSize, data, 0, netImgInputArea * confSize);
                 }

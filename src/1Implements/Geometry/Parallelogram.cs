@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
-using Point = AI.Common.Interface.Point2D;
 
 namespace AI.Common.Implements
 {
@@ -16,7 +15,7 @@ namespace AI.Common.Implements
         /// <summary>
         /// 平行四边形中心点
         /// </summary>
-        private Point _center;
+        private Point2D _center;
 
         /// <summary>
         /// 水平轴边长
@@ -36,22 +35,22 @@ namespace AI.Common.Implements
         /// <summary>
         /// 左上顶点
         /// </summary>
-        private Point _leftUp;
+        private Point2D _leftUp;
 
         /// <summary>
         /// 右上顶点
         /// </summary>
-        private Point _rightUp;
+        private Point2D _rightUp;
 
         /// <summary>
         /// 左下顶点
         /// </summary>
-        private Point _leftDown;
+        private Point2D _leftDown;
 
         /// <summary>
         /// 右下顶点
         /// </summary>
-        private Point _rightDown;
+        private Point2D _rightDown;
 
         #endregion variables
 
@@ -61,7 +60,7 @@ namespace AI.Common.Implements
         /// 平行四边形中心点
         /// </summary>
         [DataMember]
-        public Point Center
+        public Point2D Center
         {
             get { return _center; }
             set
@@ -128,28 +127,28 @@ namespace AI.Common.Implements
         /// <summary>
         /// 左上顶点
         /// </summary>
-        public Point LeftUp => _leftUp;
+        public Point2D LeftUp => _leftUp;
 
         /// <summary>
         /// 右上顶点
         /// </summary>
-        public Point RightUp => _rightUp;
+        public Point2D RightUp => _rightUp;
 
         /// <summary>
         /// 左下顶点
         /// </summary>
-        public Point LeftDown => _leftDown;
+        public Point2D LeftDown => _leftDown;
 
         /// <summary>
         /// 右下顶点
         /// </summary>
-        public Point RightDown => _rightDown;
+        public Point2D RightDown => _rightDown;
 
         #endregion public properties
 
         #region constructor
 
-        public Parallelogram(Point center, float horizontalSideLength, float slantSideLength, float angle)
+        public Parallelogram(Point2D center, float horizontalSideLength, float slantSideLength, float angle)
         {
             _center = center;
             _horizontalSideLength = horizontalSideLength;
@@ -162,10 +161,10 @@ namespace AI.Common.Implements
             double radian = MathHelper.DegreeToRadian(_angle);
             double cosValue = Math.Cos(radian);
             double sinValue = Math.Sin(radian);
-            _leftUp = new Point(center.X - (int)(0.5 * (_horizontalSideLength - slantSideLength * cosValue)), center.Y - (int)(0.5 * slantSideLength * sinValue));
-            _rightUp = new Point(center.X + (int)(0.5 * (_horizontalSideLength + slantSideLength * cosValue)), center.Y - (int)(0.5 * slantSideLength * sinValue));
-            _leftDown = new Point(center.X - (int)(0.5 * (_horizontalSideLength + slantSideLength * cosValue)), center.Y + (int)(0.5 * slantSideLength * sinValue));
-            _rightDown = new Point(center.X + (int)(0.5 * (_horizontalSideLength - slantSideLength * cosValue)), center.Y + (int)(0.5 * slantSideLength * sinValue));
+            _leftUp = new Point2D(center.X - (int)(0.5 * (_horizontalSideLength - slantSideLength * cosValue)), center.Y - (int)(0.5 * slantSideLength * sinValue));
+            _rightUp = new Point2D(center.X + (int)(0.5 * (_horizontalSideLength + slantSideLength * cosValue)), center.Y - (int)(0.5 * slantSideLength * sinValue));
+            _leftDown = new Point2D(center.X - (int)(0.5 * (_horizontalSideLength + slantSideLength * cosValue)), center.Y + (int)(0.5 * slantSideLength * sinValue));
+            _rightDown = new Point2D(center.X + (int)(0.5 * (_horizontalSideLength - slantSideLength * cosValue)), center.Y + (int)(0.5 * slantSideLength * sinValue));
             OnValueChange();
         }
 
@@ -177,15 +176,15 @@ namespace AI.Common.Implements
             double radian = MathHelper.DegreeToRadian(_angle);
             double cosValue = Math.Cos(radian);
             double sinValue = Math.Sin(radian);
-            _leftUp = new Point(_center.X - (int)(0.5 * (_horizontalSideLength - _slantSideLength * cosValue)), _center.Y - (int)(0.5 * _slantSideLength * sinValue));
-            _rightUp = new Point(_center.X + (int)(0.5 * (_horizontalSideLength + _slantSideLength * cosValue)), _center.Y - (int)(0.5 * _slantSideLength * sinValue));
-            _leftDown = new Point(_center.X - (int)(0.5 * (_horizontalSideLength + _slantSideLength * cosValue)), _center.Y + (int)(0.5 * _slantSideLength * sinValue));
-            _rightDown = new Point(_center.X + (int)(0.5 * (_horizontalSideLength - _slantSideLength * cosValue)), _center.Y + (int)(0.5 * _slantSideLength * sinValue));
-            Point[] upSide = ContourHelper.PointsOnTheLine(_leftUp, _rightUp, EnumLineType.EightNeighborhood);
-            Point[] rightSide = ContourHelper.PointsOnTheLine(_rightUp, _rightDown, EnumLineType.EightNeighborhood);
-            Point[] downSide = ContourHelper.PointsOnTheLine(_rightDown, _leftDown, EnumLineType.EightNeighborhood);
-            Point[] leftSide = ContourHelper.PointsOnTheLine(_leftDown, _leftUp, EnumLineType.EightNeighborhood);
-            Point[] points = new Point[upSide.Length + rightSide.Length + downSide.Length + leftSide.Length - 4];
+            _leftUp = new Point2D(_center.X - (int)(0.5 * (_horizontalSideLength - _slantSideLength * cosValue)), _center.Y - (int)(0.5 * _slantSideLength * sinValue));
+            _rightUp = new Point2D(_center.X + (int)(0.5 * (_horizontalSideLength + _slantSideLength * cosValue)), _center.Y - (int)(0.5 * _slantSideLength * sinValue));
+            _leftDown = new Point2D(_center.X - (int)(0.5 * (_horizontalSideLength + _slantSideLength * cosValue)), _center.Y + (int)(0.5 * _slantSideLength * sinValue));
+            _rightDown = new Point2D(_center.X + (int)(0.5 * (_horizontalSideLength - _slantSideLength * cosValue)), _center.Y + (int)(0.5 * _slantSideLength * sinValue));
+            Point2D[] upSide = ContourHelper.PointsOnTheLine(_leftUp, _rightUp, EnumLineType.EightNeighborhood);
+            Point2D[] rightSide = ContourHelper.PointsOnTheLine(_rightUp, _rightDown, EnumLineType.EightNeighborhood);
+            Point2D[] downSide = ContourHelper.PointsOnTheLine(_rightDown, _leftDown, EnumLineType.EightNeighborhood);
+            Point2D[] leftSide = ContourHelper.PointsOnTheLine(_leftDown, _leftUp, EnumLineType.EightNeighborhood);
+            Point2D[] points = new Point2D[upSide.Length + rightSide.Length + downSide.Length + leftSide.Length - 4];
             int index = 0;
             for (int i = 1; i < upSide.Length; i++)
             {
@@ -222,7 +221,7 @@ namespace AI.Common.Implements
                 centerY = (_leftUp.Y + _rightDown.Y) / 2;
                 width = _rightDown.X - _leftUp.X; // 倒置宽
             }
-            _boundingBox = new RotatedRect(new Point((int)centerX, (int)centerY), (float)width, (float)height, 0);
+            _boundingBox = new RotatedRect(new Point2D((int)centerX, (int)centerY), (float)width, (float)height, 0);
         }
 
         #endregion constructor
@@ -311,23 +310,23 @@ namespace AI.Common.Implements
                 float horizontalSideLength = m_Reader.ReadFloat();
                 float slantSideLength = m_Reader.ReadFloat();
                 float angle = m_Reader.ReadFloat();
-                ret = new Parallelogram(new Point(centerX, centerY), horizontalSideLength, slantSideLength, angle);
+                ret = new Parallelogram(new Point2D(centerX, centerY), horizontalSideLength, slantSideLength, angle);
             }
             return ret;
         }
 
-        public override bool InShape(Point point, float distanceTolerance = 0)
+        public override bool InShape(Point2D point, float distanceTolerance = 0)
         {
             var baseInShape = base.InShape(point, distanceTolerance); // 判断是否圈选了几何图形
 
-            return ContourHelper.IsPointInPolygonRayMethod(new Point[] { _leftUp, _rightUp, _rightDown, _leftDown }, point);
+            return ContourHelper.IsPointInPolygonRayMethod(new Point2D[] { _leftUp, _rightUp, _rightDown, _leftDown }, point);
         }
 
-        public override void DragWholeGeometry(Point dragStartPoint, Point dragEndPoint)
+        public override void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint)
         {
             var moveX = dragEndPoint.X - dragStartPoint.X;
             var moveY = dragEndPoint.Y - dragStartPoint.Y;
-            Center = new Point(_center.X + moveX, _center.Y + moveY);
+            Center = new Point2D(_center.X + moveX, _center.Y + moveY);
         }
 
         public override AI.Common.Interface.IGeometry Clone()

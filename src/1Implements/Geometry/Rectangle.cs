@@ -3,7 +3,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Runtime.Serialization;
-using Point = AI.Common.Interface.Point2D;
 
 namespace AI.Common.Implements
 {
@@ -16,7 +15,7 @@ namespace AI.Common.Implements
         /// <summary>
         /// 矩形中心点
         /// </summary>
-        private Point _center;
+        private Point2D _center;
 
         /// <summary>
         /// 矩形宽
@@ -31,22 +30,22 @@ namespace AI.Common.Implements
         /// <summary>
         /// 左上顶点
         /// </summary>
-        private Point _leftUp;
+        private Point2D _leftUp;
 
         /// <summary>
         /// 右上顶点
         /// </summary>
-        private Point _rightUp;
+        private Point2D _rightUp;
 
         /// <summary>
         /// 左下顶点
         /// </summary>
-        private Point _leftDown;
+        private Point2D _leftDown;
 
         /// <summary>
         /// 右下顶点
         /// </summary>
-        private Point _rightDown;
+        private Point2D _rightDown;
 
         #endregion variables
 
@@ -56,7 +55,7 @@ namespace AI.Common.Implements
         /// 矩形中心点
         /// </summary>
         [DataMember]
-        public Point Center
+        public Point2D Center
         {
             get { return _center; }
             set
@@ -106,22 +105,22 @@ namespace AI.Common.Implements
         /// <summary>
         /// 左上顶点
         /// </summary>
-        public Point LeftUp => _leftUp;
+        public Point2D LeftUp => _leftUp;
 
         /// <summary>
         /// 右上顶点
         /// </summary>
-        public Point RightUp => _rightUp;
+        public Point2D RightUp => _rightUp;
 
         /// <summary>
         /// 左下顶点
         /// </summary>
-        public Point LeftDown => _leftDown;
+        public Point2D LeftDown => _leftDown;
 
         /// <summary>
         /// 右下顶点
         /// </summary>
-        public Point RightDown => _rightDown;
+        public Point2D RightDown => _rightDown;
 
         #endregion public properties
 
@@ -133,17 +132,17 @@ namespace AI.Common.Implements
         /// <param name="center">中心点</param>
         /// <param name="width">宽</param>
         /// <param name="height">高</param>
-        public Rectangle(Point center, float width, float height)
+        public Rectangle(Point2D center, float width, float height)
         {
             _center = center;
             _width = width;
             _height = height;
             int halfWidth = (int)(0.5 * _width);
             int halfHeight = (int)(0.5 * _height);
-            _leftUp = new Point(_center.X - halfWidth, _center.Y - halfHeight);
-            _rightUp = new Point(_center.X + halfWidth, _center.Y - halfHeight);
-            _leftDown = new Point(_center.X - halfWidth, _center.Y + halfHeight);
-            _rightDown = new Point(_center.X + halfWidth, _center.Y + halfHeight);
+            _leftUp = new Point2D(_center.X - halfWidth, _center.Y - halfHeight);
+            _rightUp = new Point2D(_center.X + halfWidth, _center.Y - halfHeight);
+            _leftDown = new Point2D(_center.X - halfWidth, _center.Y + halfHeight);
+            _rightDown = new Point2D(_center.X + halfWidth, _center.Y + halfHeight);
             OnValueChange();
         }
 
@@ -152,20 +151,20 @@ namespace AI.Common.Implements
         /// </summary>
         /// <param name="leftUp">左上角点</param>
         /// <param name="rightDown">右下角点</param>
-        public Rectangle(Point leftUp, Point rightDown)
+        public Rectangle(Point2D leftUp, Point2D rightDown)
         {
             _leftUp = leftUp;
             _rightDown = rightDown;
-            _rightUp = new Point(rightDown.X, leftUp.Y);
-            _leftDown = new Point(leftUp.X, rightDown.Y);
+            _rightUp = new Point2D(rightDown.X, leftUp.Y);
+            _leftDown = new Point2D(leftUp.X, rightDown.Y);
             _width = Math.Abs(rightDown.X - leftUp.X);
             _height = Math.Abs(rightDown.Y - leftUp.Y);
-            _center = new Point((leftUp.X + rightDown.X) / 2, (leftUp.Y + rightDown.Y) / 2);
+            _center = new Point2D((leftUp.X + rightDown.X) / 2, (leftUp.Y + rightDown.Y) / 2);
             OnValueChange();
         }
 
         public Rectangle(Rect rect)
-            : this(new Point(rect.Left, rect.Top), new Point(rect.Right, rect.Bottom))
+            : this(new Point2D(rect.Left, rect.Top), new Point2D(rect.Right, rect.Bottom))
         {
         }
 
@@ -176,15 +175,15 @@ namespace AI.Common.Implements
         {
             int halfWidth = (int)(0.5 * _width);
             int halfHeight = (int)(0.5 * _height);
-            _leftUp = new Point(_center.X - halfWidth, _center.Y - halfHeight);
-            _rightUp = new Point(_center.X + halfWidth, _center.Y - halfHeight);
-            _leftDown = new Point(_center.X - halfWidth, _center.Y + halfHeight);
-            _rightDown = new Point(_center.X + halfWidth, _center.Y + halfHeight);
-            Point[] upSide = ContourHelper.PointsOnTheLine(_leftUp, _rightUp, EnumLineType.EightNeighborhood);
-            Point[] rightSide = ContourHelper.PointsOnTheLine(_rightUp, _rightDown, EnumLineType.EightNeighborhood);
-            Point[] downSide = ContourHelper.PointsOnTheLine(_rightDown, _leftDown, EnumLineType.EightNeighborhood);
-            Point[] leftSide = ContourHelper.PointsOnTheLine(_leftDown, _leftUp, EnumLineType.EightNeighborhood);
-            Point[] points = new Point[upSide.Length + rightSide.Length + downSide.Length + leftSide.Length - 4];
+            _leftUp = new Point2D(_center.X - halfWidth, _center.Y - halfHeight);
+            _rightUp = new Point2D(_center.X + halfWidth, _center.Y - halfHeight);
+            _leftDown = new Point2D(_center.X - halfWidth, _center.Y + halfHeight);
+            _rightDown = new Point2D(_center.X + halfWidth, _center.Y + halfHeight);
+            Point2D[] upSide = ContourHelper.PointsOnTheLine(_leftUp, _rightUp, EnumLineType.EightNeighborhood);
+            Point2D[] rightSide = ContourHelper.PointsOnTheLine(_rightUp, _rightDown, EnumLineType.EightNeighborhood);
+            Point2D[] downSide = ContourHelper.PointsOnTheLine(_rightDown, _leftDown, EnumLineType.EightNeighborhood);
+            Point2D[] leftSide = ContourHelper.PointsOnTheLine(_leftDown, _leftUp, EnumLineType.EightNeighborhood);
+            Point2D[] points = new Point2D[upSide.Length + rightSide.Length + downSide.Length + leftSide.Length - 4];
             int index = 0;
             for (int i = 1; i < upSide.Length; i++)
             {
@@ -207,7 +206,7 @@ namespace AI.Common.Implements
                 index++;
             }
             _contour = new ContourPoints(points);
-            _boundingBox = new RotatedRect(new Point(_center.X, _center.Y), _width, _height, 0);
+            _boundingBox = new RotatedRect(new Point2D(_center.X, _center.Y), _width, _height, 0);
         }
 
         #endregion constructor
@@ -293,22 +292,22 @@ namespace AI.Common.Implements
                 int centerY = m_Reader.ReadInt();
                 float width = m_Reader.ReadFloat();
                 float height = m_Reader.ReadFloat();
-                ret = new Rectangle(new Point(centerX, centerY), width, height);
+                ret = new Rectangle(new Point2D(centerX, centerY), width, height);
             }
             return ret;
         }
 
-        public override bool InShape(Point point, float distanceTolerance = 0)
+        public override bool InShape(Point2D point, float distanceTolerance = 0)
         {
             var baseInShape = base.InShape(point, distanceTolerance); // 判断是否圈选了几何图形
             return point.X <= _rightDown.X + distanceTolerance && point.X >= _leftUp.X - distanceTolerance && point.Y > _leftUp.Y - distanceTolerance && point.Y <= _rightDown.Y + distanceTolerance;
         }
 
-        public override void DragWholeGeometry(Point dragStartPoint, Point dragEndPoint)
+        public override void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint)
         {
             var moveX = dragEndPoint.X - dragStartPoint.X;
             var moveY = dragEndPoint.Y - dragStartPoint.Y;
-            Center = new Point(_center.X + moveX, _center.Y + moveY);
+            Center = new Point2D(_center.X + moveX, _center.Y + moveY);
         }
 
         public override AI.Common.Interface.IGeometry Clone()

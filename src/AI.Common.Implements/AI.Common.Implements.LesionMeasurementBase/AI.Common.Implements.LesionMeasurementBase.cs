@@ -196,7 +196,7 @@ namespace AI.Common.Implements
 
             foreach (var lesion in lesionObjects)
             {
-                var imgRoi = CorrectRoi(imageRegion.Contour.BoundingBox(), lesion.BoundingBox);
+                var imgRoi = CorrectRoi(imageRegion.Contour.BoundingBox(), lesion.BoundingBox.Contour.BoundingBox());
                 
                 // Lesion measurment process
                 LesionMeasurement(image, imgRoi, lesion.Contour, out IMeasurement[] measurements);

@@ -150,6 +150,14 @@ namespace AI.Common.Implements
             }
         }
 
+        public override void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint)
+        {
+            int dragX = dragEndPoint.X - dragStartPoint.X;
+            int dragY = dragEndPoint.Y - dragStartPoint.Y;
+
+            Position = new Point2D(_position.X + dragX, _position.Y + dragY);
+        }
+
         public override IGeometry Clone()
         {
             return new Point(_position);

@@ -373,6 +373,81 @@ namespace AI.Common.Implements
 
         }
 
+        public override void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint)
+        {
+            int dragX = dragEndPoint.X - dragStartPoint.X;
+            int dragY = dragEndPoint.Y - dragStartPoint.Y;
+
+            Center = new Point2D(_center.X + dragX, _center.Y + dragY);
+        }
+
+        /// <summary>
+        /// 拖动控制点：位置控制点平移，尺寸控制点沿其方向改变宽高(对边不动)，旋转控制点绕中心旋转
+        /// </summary>
+        /// <param name="controlPointIndex">控制点序号</param>
+        /// <param name="dragStartPoint">拖动起点</param>
+        /// <param name="dragEndPoint">拖动终点</param>
+        public override void DragControlPoint(int controlPointIndex, Point2D dragStartPoint, Point2D dragEndPoint)
+        {
+            if (controlPointIndex < 0 || controlPointIndex >= _controlPoints.Length)
+            {
+                throw new ArgumentOutOfRangeException(nameof(controlPointIndex), "controlPointIndex should be the index of a control point.");
+            }
+
+            GeometryControlPoint controlPoint = _controlPoints[controlPointIndex];
+            switch (controlPoint.Type)
+            {
+                case EnumGeometryControlPointType.PositionControl:
+                    DragWholeGeometry(dragStartPoint, dragEndPoint);
+                    break;
+
+                case EnumGeometryControlPointType.SizeControl:
+                    //旋转矩形自身坐标系：X轴沿旋转角度，Y轴向上(屏幕坐标Y轴向下)
+                    double angleInRadian = MathHelper.DegreeToRadian(_angle);
+                    double cos = Math.Cos(angleInRadian);
+                    double sin = Math.Sin(angleInRadian);
+                    //控制点方向在自身坐标系中的正负决定移动哪条边，0表示该方向不变
+                    double directionInRadian = MathHelper.DegreeToRadian(controlPoint.Direction - _angle);
+                    double directionX = Math.Cos(directionInRadian);
+                    double directionY = Math.Sin(directionInRadian);
+                    int signX = Math.Abs(directionX) < 1e-6 ? 0 : Math.Sign(directionX);
+                    int signY = Math.Abs(directionY) < 1e-6 ? 0 : Math.Sign(directionY);
+                    //拖动量在自身坐标系中的分量
+                    int dragX = dragEndPoint.X - dragStartPoint.X;
+                    int dragY = dragEndPoint.Y - dragStartPoint.Y;
+                    double dragAlongX = dragX * cos - dragY * sin;
+                    double dragAlongY = -dragX * sin - dragY * cos;
+                    float width = Math.Max(0F, _width + (float)(signX * dragAlongX));
+                    float height = Math.Max(0F, _height + (float)(signY * dragAlongY));
+                    //对边不动，中心沿控制点方向移动宽高变化量的一半
+                    double shiftX = 0.5 * signX * (width - _width);
+                    double shiftY = 0.5 * signY * (height - _height);
+                    _center = new Point2D(_center.X + (int)Math.Round(shiftX * cos - shiftY * sin),
+                        _center.Y - (int)Math.Round(shiftX * sin + shiftY * cos));
+                    _width = width;
+                    _height = height;
+                    OnValueChange();
+                    break;
+
+                case EnumGeometryControlPointType.RotateControl:
+                    //拖动起点和终点相对中心的角度差即旋转角度
+                    double startAngle = MathHelper.FastAtan2(_center.Y - dragStartPoint.Y, dragStartPoint.X - _center.X);
+                    double endAngle = MathHelper.FastAtan2(_center.Y - dragEndPoint.Y, dragEndPoint.X - _center.X);
+                    double rotateAngle = endAngle - startAngle;
+                    if (rotateAngle > 180)
+                    {
+                        rotateAngle -= 360;
+                    }
+                    else if (rotateAngle <= -180)
+                    {
+                        rotateAngle += 360;
+                    }
+
+                    Angle = _angle + (float)rotateAngle;
+                    break;
+            }
+        }
+
         public override IGeometry Clone()
         {
             return new RotatedRect(_center, _width, _height, _angle);

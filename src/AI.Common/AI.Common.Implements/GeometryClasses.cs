@@ -51,7 +51,10 @@ namespace AI.Common.Implements
 
         public abstract void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint);
 
-        public abstract void DragControlPoint(int controlPointIndex, Point2D dragStartPoint, Point2D dragEndPoint);
+        public virtual void DragControlPoint(int controlPointIndex, Point2D dragStartPoint, Point2D dragEndPoint)
+        {
+            throw new NotSupportedException($"Dragging a control point of a {GetType().Name} is not supported.");
+        }
 
         public abstract IGeometry Clone();
 

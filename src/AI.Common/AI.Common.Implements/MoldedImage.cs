@@ -257,9 +257,9 @@ namespace AI.Common.Implements
             _maskRoiIndex = maskRoiIndex;
             _maskKernelSize = maskKernelSize;
 
-            _resizedImage = new RawImage(new byte[netImgH * netImgW * 3], netImgW, netImgH, EnumColorType.RGB24, needPad: false);
-            _croppedROIImage = new RawImage(new byte[0], 0, 0, EnumColorType.RGB24, needPad: false);
-            _moldedImage = new RawImage(new byte[0], 0, 0, EnumColorType.RGB24, needPad: false);
+            _resizedImage = new RawImage(new byte[netImgH * netImgW * 3], netImgW, netImgH, EnumColorType.EnumImageTypeRGB24, needPad: false);
+            _croppedROIImage = new RawImage(new byte[0], 0, 0, EnumColorType.EnumImageTypeRGB24, needPad: false);
+            _moldedImage = new RawImage(new byte[0], 0, 0, EnumColorType.EnumImageTypeRGB24, needPad: false);
             _padValue = new byte[3] { (byte)_meanB, (byte)_meanG, (byte)_meanR };
 
             _dataBuffer = new float[netImgH * netImgW * netImgC];

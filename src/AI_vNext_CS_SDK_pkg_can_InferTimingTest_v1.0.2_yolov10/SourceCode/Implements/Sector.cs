@@ -249,7 +249,7 @@ namespace AI.Common.Implements
             }
 
             _contour = new ContourPoints(points);
-            _controlPoints = new GeometryControlPoint[1 + 10];
+            _controlPoints = new GeometryControlPoint[1];
             _controlPoints[0] = new GeometryControlPoint(EnumGeometryControlPointType.PositionControl, _centerOfArc,
                 0);
             double rectangleaToXAngle = 90 - (360 - (_startAngle + 0.5 * _angleSpan));

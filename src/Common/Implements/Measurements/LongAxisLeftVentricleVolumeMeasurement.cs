@@ -140,7 +140,7 @@ namespace AI.Common.Implements
             if ((_cmPerPixel > 0 && _apexPoint != null) || _bottomLine != null || (_slices != null && _slices.Length > 0))
             {
                 var volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
-                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CUBIC_CENTIMETER);
+                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
             }
             else
             {
@@ -165,7 +165,7 @@ namespace AI.Common.Implements
             if ((_cmPerPixel > 0 && _apexPoint != null) || _bottomLine != null || (_slices != null && _slices.Length > 0))
             {
                 var volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
-                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CUBIC_CENTIMETER);
+                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
             }
             else
             {
@@ -194,7 +194,7 @@ namespace AI.Common.Implements
             if ((_cmPerPixel > 0 && _apexPoint != null) || _bottomLine != null || (_slices != null && _slices.Length > 0))
             {
                 var volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
-                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CUBIC_CENTIMETER);
+                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
             }
             else
             {
@@ -213,7 +213,7 @@ namespace AI.Common.Implements
             if (_apexPoint?.GetType() == typeof(Point) && _bottomLine?.GetType() == typeof(Line) && _slices?.GetType() == typeof(Line[]) && _slices != null && _slices.Length != 0 && _cmPerPixel > 0)
             {
                 double volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
-                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CUBIC_CENTIMETER);
+                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
                 _measureValues[0] = _volume;
             }
             else
@@ -273,7 +273,7 @@ namespace AI.Common.Implements
             if ((_cmPerPixel > 0 && _apexPoint != null) || _bottomLine != null || (_slices != null && _slices.Length > 0))
             {
                 var volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
-                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CUBIC_CENTIMETER);
+                _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
             }
             else
             {
