@@ -365,7 +365,7 @@ namespace AI.Common.Implements
                     EnumProcessState state = EnumProcessState.Process;
                     Dictionary<double, IDetectedObject[]> historyResults = new();
                     IDetectedObject[] restoreResult = null;
-                    ResultsPerData resultsPerData = new();
+                    ResultsPerData resultsPerData = continuityExtraInfo != null && continuityExtraInfo.IsVideo ? new() : null;
                     if (continuityExtraInfo != null && continuityExtraInfo.IsVideo)
                     {
                         DataIdInfo dataIdInfo = new(continuityExtraInfo.CaseId, continuityExtraInfo.DataId);
@@ -724,9 +724,8 @@ namespace AI.Common.Implements
                     Point2D[] points = contourAft.Contours[i].Points;
                     for(int j = 0; j < points.Length;++j)
                     {
-                        var p = points[j];
-                        p.X = (int)((p.X - area0.Left) * widthCoeff + area1.Left);
-                        p.Y = (int)((p.Y - area0.Top) * heightCoeff + area1.Top);
+                        points[j].X = (int)((points[j].X - area0.Left) * widthCoeff + area1.Left);
+                        points[j].Y = (int)((points[j].Y - area0.Top) * heightCoeff + area1.Top);
                     }
 
                     // resample
