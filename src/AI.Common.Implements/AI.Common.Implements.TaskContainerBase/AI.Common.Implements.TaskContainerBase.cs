@@ -12,7 +12,7 @@ namespace AI.Common.Implements
     /// <summary>
     /// Abstract class of task container
     /// </summary>
-    public abstract class TaskContainerBase : ITaskContainer
+    public abstract class TaskContainerBase : ITaskContainer, IDisposable
     {
 
 

@@ -7,7 +7,7 @@ using System.Threading;
 
 namespace AI.Common.Implements
 {
-    public abstract class Task : ITask, ITaskContainer
+    public abstract class Task : ITask, ITaskContainer, IDisposable
     {
         #region Properties
 

@@ -131,6 +131,7 @@ namespace AI.Common.Implements
         
         public virtual void EndProcess(string processId)
         {
+            _processingRequests.TryRemove(processId, out var r);
         }
 
         public virtual IReadOnlyDictionary<string, IDetectedObject[]> GetProcessResults(string processId)
@@ -145,7 +146,7 @@ namespace AI.Common.Implements
 
             int inputRequestNum = _processingRequests[processId].InputInferRequests.Count;
             int waitingTime = Math.Max(TimeOutMillisecondsForOneData * inputRequestNum, TimeOutMillisecondsForOneProcess);
-            if (waitingProcessFinishEvent.WaitOne(waitingTime) == false)
+            if (!_processingRequests[processId].ProcessFinished() && waitingProcessFinishEvent.WaitOne(waitingTime) == false)
             {
                 LogHelper.WarnLog(ModuleName + ".ProcessTimeOut", "ProcessId:" + processId);
                 NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.Warning, "Process time out: ProcessId = '" + processId + "', wait time = " + waitingTime + " ms"));
@@ -170,7 +171,7 @@ namespace AI.Common.Implements
         }
         public virtual void Dispose()
         {
-            return;
+            (_tasks as IDisposable)?.Dispose();
         }
 
         protected virtual void OnTaskProcessFinish(object sender, KeyValuePair<string, IInputData> e)
