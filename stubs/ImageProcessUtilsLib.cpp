@@ -148,14 +148,10 @@ static Stats prepare(const ImageInfo* src, const ExtractInfo* e) {
     }
     if (e->normalizationType != NormNone) {
         calcMinMax(src->data, size, s);
-        if (e->meanValueType != UseDefinedData) {
-            s.minR -= s.meanR; s.maxR -= s.meanR; s.minG -= s.meanG; s.maxG -= s.meanG;
-            s.minB -= s.meanB; s.maxB -= s.meanB; s.minImg -= s.meanImg; s.maxImg -= s.meanImg;
-        }
-        if (e->scaleValueType != ConstantScale) {
-            s.minR /= s.scaleR; s.maxR /= s.scaleR; s.minG /= s.scaleG; s.maxG /= s.scaleG;
-            s.minB /= s.scaleB; s.maxB /= s.scaleB; s.minImg /= s.scaleImg; s.maxImg /= s.scaleImg;
-        }
+        s.minR -= s.meanR; s.maxR -= s.meanR; s.minG -= s.meanG; s.maxG -= s.meanG;
+        s.minB -= s.meanB; s.maxB -= s.meanB; s.minImg -= s.meanImg; s.maxImg -= s.meanImg;
+        s.minR /= s.scaleR; s.maxR /= s.scaleR; s.minG /= s.scaleG; s.maxG /= s.scaleG;
+        s.minB /= s.scaleB; s.maxB /= s.scaleB; s.minImg /= s.scaleImg; s.maxImg /= s.scaleImg;
     }
     return s;
 }
@@ -175,8 +171,8 @@ int ExtractRGB24AsGray(ImageInfo* src, float* dst, ExtractInfo* e) {
     for (int i = 0; i < size; i++) {
         const uint8_t* p = src->data + 3 * i;
         float v = gray(p[2], p[1], p[0]);
-        if (e->meanValueType != UseDefinedData) v -= s.meanImg;
-        if (e->scaleValueType != ConstantScale) v /= s.scaleImg;
+        v -= s.meanImg;
+        v /= s.scaleImg;
         if (e->normalizationType != NormNone) v = (v - s.minImg) / (s.maxImg - s.minImg);
         dst[i] = v;
     }
@@ -198,8 +194,8 @@ int ExtractRGB24AsColor(ImageInfo* src, float* dst, ExtractInfo* e) {
         int outC = e->reverseInputChannels ? c : 2 - c;
         for (int i = 0; i < size; i++) {
             float v = src->data[3 * i + c];
-            if (e->meanValueType != UseDefinedData) v -= mean[c];
-            if (e->scaleValueType != ConstantScale) v /= scale[c];
+            v -= mean[c];
+            v /= scale[c];
             if (e->normalizationType != NormNone) v = (v - mn[c]) / (mx[c] - mn[c]);
             dst[e->axisOrder == CHW ? size * outC + i : 3 * i + outC] = v;
         }

@@ -433,17 +433,11 @@ namespace AI.Common.Implements
             {
                 CalcMinMax(out minR, out maxR, out minG, out maxG, out minB, out maxB, out minImg, out maxImg);
 
-                if (_meanValueType != EnumMeanValueType.UseDefinedData)
-                {
-                    minImg -= meanImg;
-                    maxImg -= meanImg;
-                }
+                minImg -= meanImg;
+                maxImg -= meanImg;
 
-                if (_scaleValueType != EnumScaleValueType.ConstantScale)
-                {
-                    minImg /= scaleImg;
-                    maxImg /= scaleImg;
-                }
+                minImg /= scaleImg;
+                maxImg /= scaleImg;
             }
 
             byte[] srcData = _resizedImage.DataBuffer;
@@ -463,15 +457,9 @@ namespace AI.Common.Implements
 
                     float valImg = PixelRGBToGray(valR, valG, valB);
 
-                    if (_meanValueType != EnumMeanValueType.UseDefinedData)
-                    {
-                        valImg -= meanImg;
-                    }
+                    valImg -= meanImg;
 
-                    if (_scaleValueType != EnumScaleValueType.ConstantScale)
-                    {
-                        valImg /= scaleImg;
-                    }
+                    valImg /= scaleImg;
 
                     if (_normalizationType != EnumNormalizationType.None)
                     {
@@ -571,29 +559,23 @@ namespace AI.Common.Implements
             {
                 CalcMinMax(out minR, out maxR, out minG, out maxG, out minB, out maxB, out minImg, out maxImg);
 
-                if (_meanValueType != EnumMeanValueType.UseDefinedData)
-                {
-                    minR -= meanR;
-                    maxR -= meanR;
-                    minG -= meanG;
-                    maxG -= meanG;
-                    minB -= meanB;
-                    maxB -= meanB;
-                    minImg -= meanImg;
-                    maxImg -= meanImg;
-                }
+                minR -= meanR;
+                maxR -= meanR;
+                minG -= meanG;
+                maxG -= meanG;
+                minB -= meanB;
+                maxB -= meanB;
+                minImg -= meanImg;
+                maxImg -= meanImg;
 
-                if (_scaleValueType != EnumScaleValueType.ConstantScale)
-                {
-                    minR /= scaleR;
-                    maxR /= scaleR;
-                    minG /= scaleG;
-                    maxG /= scaleG;
-                    minB /= scaleB;
-                    maxB /= scaleB;
-                    minImg /= scaleImg;
-                    maxImg /= scaleImg;
-                }
+                minR /= scaleR;
+                maxR /= scaleR;
+                minG /= scaleG;
+                maxG /= scaleG;
+                minB /= scaleB;
+                maxB /= scaleB;
+                minImg /= scaleImg;
+                maxImg /= scaleImg;
             }
 
             float[] meanChannels = new float[3];
@@ -663,15 +645,9 @@ namespace AI.Common.Implements
                         int offsetSrc = wxHxC + 3 * col + channel;
                         float valC = srcData[offsetSrc];
 
-                        if (_meanValueType != EnumMeanValueType.UseDefinedData)
-                        {
-                            valC -= meanChannels[channel];
-                        }
+                        valC -= meanChannels[channel];
 
-                        if (_scaleValueType != EnumScaleValueType.ConstantScale)
-                        {
-                            valC /= scaleChannels[channel];
-                        }
+                        valC /= scaleChannels[channel];
 
                         if (_normalizationType != EnumNormalizationType.None)
                         {
