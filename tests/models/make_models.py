@@ -10,7 +10,8 @@ Every model reads raw pixel values (0..255) and answers from the image content:
                    (objectness 0.8) that the post-processing must suppress.
   seg_chw.onnx     x [1,1,32,32] -> mask [1,2,32,32]: background and sigmoid((x - 127.5) / 10).
   seg_hwc.onnx     x [1,1,32,32] -> mask [1,32,32,2]: the same, classes last.
-  cls_f64_in.onnx, cls_f64_out.onnx: the classifier's names and shapes with a double input / output.
+  cls_f64_in.onnx, cls_f64_out.onnx, cls_8x8.onnx, cls_other_out.onnx: the classifier's names and
+                   shapes but for a double input, a double output, an 8x8 input, an output named "score".
 Run with Debian's python3 (python3-onnx) in this folder.
 """
 import numpy as np
@@ -100,15 +101,18 @@ def segmenter(hwc):
          {"mid": 127.5, "k": 0.1, "one": 1.0})
 
 
-def wrong_types():
-    for name, elem_in, elem_out in (("cls_f64_in.onnx", T.DOUBLE, T.FLOAT), ("cls_f64_out.onnx", T.FLOAT, T.DOUBLE)):
-        nodes = [h.make_node("ReduceMean", ["image"], ["m"], axes=[2, 3], keepdims=0),
-                 h.make_node("Cast", ["m"], ["prob"], to=elem_out)]
-        save(name, nodes, [vi("image", elem_in, [1, 3, 16, 16])], [vi("prob", elem_out, [1, 3])], {})
+def misfits():
+    for name, inp, elem_in, size, out, elem_out in (("cls_f64_in.onnx", "image", T.DOUBLE, 16, "prob", T.FLOAT),
+                                                     ("cls_f64_out.onnx", "image", T.FLOAT, 16, "prob", T.DOUBLE),
+                                                     ("cls_8x8.onnx", "image", T.FLOAT, 8, "prob", T.FLOAT),
+                                                     ("cls_other_out.onnx", "image", T.FLOAT, 16, "score", T.FLOAT)):
+        nodes = [h.make_node("ReduceMean", [inp], ["m"], axes=[2, 3], keepdims=0),
+                 h.make_node("Cast", ["m"], [out], to=elem_out)]
+        save(name, nodes, [vi(inp, elem_in, [1, 3, size, size])], [vi(out, elem_out, [1, 3])], {})
 
 
 classifier()
 detector()
 segmenter(False)
 segmenter(True)
-wrong_types()
+misfits()

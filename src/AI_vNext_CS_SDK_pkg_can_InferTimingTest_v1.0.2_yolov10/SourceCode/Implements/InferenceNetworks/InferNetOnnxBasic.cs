@@ -121,6 +121,7 @@ public abstract class InferNetOnnxBasic : InferNetBasic
         SessionOptions option = new SessionOptions();
         option.InterOpNumThreads = numCpu;
         option.IntraOpNumThreads = numCpu;
+        _numCPU = numCpu;
         lock (_modelLocker)
         {
             _inferSession = new InferenceSession(trainedModel,option);
