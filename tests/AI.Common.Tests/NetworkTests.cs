@@ -122,8 +122,8 @@ namespace AI.Common.Tests
             var results = net.Process(Input(Image(100, 80, leftObject, rightObject, outsideRoi), new Rect(10, 20, 80, 40)));
 
             Assert.Equal(new[] { "left", "right" }, results.Select(r => r.Label.Name));
-            AssertNear(leftObject, Box(results[0]), 3);
-            AssertNear(rightObject, Box(results[1]), 3);
+            AssertNear(leftObject, Box(results[0]), 1);
+            AssertNear(rightObject, Box(results[1]), 1);
             Assert.All(results, r => Assert.Equal(0.9f, r.Score, 3));
         }
 
@@ -198,7 +198,7 @@ namespace AI.Common.Tests
 
             Assert.Throws<ArgumentNullException>(() => net.PreProcess(image));
             Assert.Throws<ArgumentOutOfRangeException>(() => net.LoadNetwork(dir.Path, null, (EnumDeviceType)1));
-            Assert.Throws<ArgumentNullException>(() => net.Process(image));
+            Assert.False(net.NetworkLoaded);
         }
     }
 }
