@@ -260,9 +260,9 @@ namespace AI.Common.Implements
 
             float innerAngle = (float)MathHelper.FastAtan2(_height, _width); //旋转矩形对角线与X轴的夹角
             _controlPoints[5] = new GeometryControlPoint(EnumGeometryControlPointType.SizeControl, _cornerRightUp, _angle + innerAngle);//旋转矩形右上角的角点，起点与X轴正方向的夹角
-            _controlPoints[6] = new GeometryControlPoint(EnumGeometryControlPointType.SizeControl, _cornerLeftUp, _angle + innerAngle + 90F);//旋转矩形左上角的角点
+            _controlPoints[6] = new GeometryControlPoint(EnumGeometryControlPointType.SizeControl, _cornerLeftUp, _angle + 180F - innerAngle);//旋转矩形左上角的角点
             _controlPoints[7] = new GeometryControlPoint(EnumGeometryControlPointType.SizeControl, _cornerLeftDown, _angle + innerAngle + 180F);//旋转矩形左下角的角点
-            _controlPoints[8] = new GeometryControlPoint(EnumGeometryControlPointType.SizeControl, _cornerRightDown, _angle + innerAngle + 270F);//旋转矩形右下角的角点
+            _controlPoints[8] = new GeometryControlPoint(EnumGeometryControlPointType.SizeControl, _cornerRightDown, _angle - innerAngle);//旋转矩形右下角的角点
 
             Point2D rotateControl = Point2D.MidPoint(_center, _horizontalRight);
             _controlPoints[9] = new GeometryControlPoint(EnumGeometryControlPointType.RotateControl, rotateControl, _angle + 90F); //旋转点
@@ -291,6 +291,8 @@ namespace AI.Common.Implements
 
         public static bool Equals(RotatedRect one, RotatedRect other)
         {
+            if (one is null || other is null)
+                return ReferenceEquals(one, other);
             if (one.Center != other.Center)
                 return false;
             if (one.Width != other.Width)
@@ -364,8 +366,8 @@ namespace AI.Common.Implements
             base.InShape(point, distanceTolerance);
             float tolerance = distanceTolerance < 0 ? 0 : distanceTolerance;
             var pointInRotatedCoordinate = MathHelper.RotatePoint(_center, _angle, point);
-            if (Math.Abs(pointInRotatedCoordinate.X) <= 0.5 * _width - tolerance
-                && Math.Abs(pointInRotatedCoordinate.Y) <= 0.5 * _height - tolerance)
+            if (Math.Abs(pointInRotatedCoordinate.X - _center.X) <= 0.5 * _width + tolerance
+                && Math.Abs(pointInRotatedCoordinate.Y - _center.Y) <= 0.5 * _height + tolerance)
             {
                 return true;
             }

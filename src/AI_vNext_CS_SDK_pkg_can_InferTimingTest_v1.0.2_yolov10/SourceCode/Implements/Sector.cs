@@ -82,7 +82,7 @@ namespace AI.Common.Implements
             get { return _angleSpan; }
             set
             {
-                if (_angleSpan < 0)
+                if (value < 0)
                 {
                     throw new ArgumentException("AngleSpan", "AngleSpan should be greater than 0.");
                 }
@@ -121,7 +121,7 @@ namespace AI.Common.Implements
             get { return _radiusSpan; }
             set
             {
-                if (_radiusSpan < 0)
+                if (value < 0)
                 {
                     throw new ArgumentException("RadiusSpan", "RadiusSpan should be greater than 0.");
                 }
@@ -180,7 +180,7 @@ namespace AI.Common.Implements
             _centerOfArc = centerOfArc;
             if (angleSpan < 0)
             {
-                _startAngle = startAngle - angleSpan;
+                _startAngle = startAngle + angleSpan;
                 _angleSpan = -angleSpan;
             }
             else
@@ -196,7 +196,7 @@ namespace AI.Common.Implements
 
             if (radiusSpan < 0)
             {
-                _startRadius = startRadius - radiusSpan;
+                _startRadius = startRadius + radiusSpan;
                 _radiusSpan = -radiusSpan;
             }
             else
