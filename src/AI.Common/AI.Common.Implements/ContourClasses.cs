@@ -479,7 +479,7 @@ namespace AI.Common.Implements
         {
             ContourPoints[] clonedInnerContours = Array.Empty<ContourPoints>();
 
-            if (_innerContours.Length != 0)
+            if (_innerContours != null && _innerContours.Length != 0)
             {
                 clonedInnerContours = new ContourPoints[_innerContours.Length];
                 for (int i = 0; i < _innerContours.Length; i++)

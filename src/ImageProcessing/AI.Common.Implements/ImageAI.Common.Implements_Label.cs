@@ -56,6 +56,7 @@ namespace AI.Common.Implements
                 _index = value;
             }
         }
+        [DataMember]
         public IReadOnlyList<ILabelExtraInfo> ExtraInfos
         {
             get { return this._extraInfos; }
@@ -139,7 +140,7 @@ namespace AI.Common.Implements
                 return false;
             for (int i = 0; i < one.ExtraInfos.Count; i++)
             {
-                if (one.ExtraInfos[i] != other.ExtraInfos[i])
+                if (!object.Equals(one.ExtraInfos[i], other.ExtraInfos[i]))
                     return false;
             }
             return true;
