@@ -232,12 +232,15 @@ namespace AI.Common.Tests
         }
 
         [Fact]
-        public void RotatedRectEqualityHandlesNull()
+        public void ShapesCompareWithNull()
         {
+            Assert.False(new Point(1, 2) == null || new Line(C, C) == null || new Circle(C, 1) == null || new Ellipse(C, 2, 1) == null);
+            Assert.True(new Point(1, 2) != null && new Line(C, C) != null && new Circle(C, 1) != null && new Ellipse(C, 2, 1) != null);
             var rect = new RotatedRect(C, 40, 20, 30);
             Assert.False(rect == null);
             Assert.True(rect != null);
             Assert.False(rect.Equals((RotatedRect)null));
+            Assert.True((RotatedRect)null == null);
             Assert.True(rect == (RotatedRect)rect.Clone());
             Assert.False(rect == new RotatedRect(C, 40, 20, 31));
         }

@@ -98,6 +98,7 @@ namespace AI.Common.Implements
 
         public static bool Equals(Circle one, Circle other)
         {
+            if (one is null || other is null) return ReferenceEquals(one, other);
             if (one.Center != other.Center) return false;
             return MathHelper.AlmostEqual(one.Radius, other.Radius);
         }

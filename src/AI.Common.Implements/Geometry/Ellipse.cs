@@ -140,6 +140,7 @@ namespace AI.Common.Implements
 
         public static bool Equals(Ellipse one, Ellipse other)
         {
+            if (one is null || other is null) return ReferenceEquals(one, other);
             if (one.Center != other.Center) return false;
             if (!MathHelper.AlmostEqual(one.AxesWidth, other.AxesWidth)) return false;
             if (!MathHelper.AlmostEqual(one.AxesHeight, other.AxesHeight)) return false;

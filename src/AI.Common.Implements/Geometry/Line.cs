@@ -122,6 +122,7 @@ namespace AI.Common.Implements
 
         public static bool Equals(Line one, Line other)
         {
+            if (one is null || other is null) return ReferenceEquals(one, other);
             if (one.LineStart != other.LineStart) return false;
             if (one.LineEnd != other.LineEnd) return false;
             return true;

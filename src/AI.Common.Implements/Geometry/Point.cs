@@ -91,6 +91,8 @@ namespace AI.Common.Implements
 
         public static bool Equals(Point one, Point other)
         {
+            if (one is null || other is null)
+                return ReferenceEquals(one, other);
             if (one.Position != other.Position)
                 return false;
             return true;

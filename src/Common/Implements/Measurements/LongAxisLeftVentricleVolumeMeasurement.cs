@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 using AI.Common.Interface;
 
@@ -104,14 +105,14 @@ namespace AI.Common.Implements
 
         public LongAxisLeftVentricleVolumeMeasurement(Point apexPoint, Line bottomLine, Line[] slices, double cmPerPixel = 0)
         {
-            _apexPoint = null;
-            _bottomLine = null;
-            _slices = Array.Empty<Line>();
-            _measureMarks = Array.Empty<IGeometry>();
+            _apexPoint = apexPoint;
+            _bottomLine = bottomLine;
+            _slices = slices;
+            _measureMarks = new IGeometry[] { _apexPoint, _bottomLine }.Concat(_slices).ToArray();
             _volume = null;
             _measureValues = Array.Empty<VolumeMeasureValue>();
-            _cmPerPixel = 0;
-            _sliceCount = 0;
+            _cmPerPixel = cmPerPixel;
+            _sliceCount = _slices.Length;
 
             OnCmPerPixelChange();
         }
@@ -214,7 +215,7 @@ namespace AI.Common.Implements
             {
                 double volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
                 _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
-                _measureValues[0] = _volume;
+                _measureValues = new VolumeMeasureValue[] { _volume };
             }
             else
             {
