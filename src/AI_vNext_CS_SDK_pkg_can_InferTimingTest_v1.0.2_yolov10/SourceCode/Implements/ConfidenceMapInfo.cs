@@ -14,12 +14,12 @@ namespace AI.Common.Implements
         {
             if (confidence < _minConfidence)
             {
-                return _minConfidence;
+                return _minimumThreshold;
             }
 
             if (confidence > _maxConfidence)
             {
-                return _maxConfidence;
+                return _maximumThreshold;
             }
 
             return (_maximumThreshold - _minimumThreshold) * (confidence - _minConfidence) /
