@@ -45,6 +45,18 @@ namespace AI.Common.Tests
         }
 
         [Fact]
+        public void ATaskThatFinishesBeforeItsRequestIsRegisteredIsStillAnswered()
+        {
+            var module = new OrganModule(new UserTask("Organs", "Organs", (image, r, pre, index) => new IDetectedObject[] { Make.Object("Organs", "Liver") }));
+            string processId = module.StartProcess();
+
+            for (int i = 0; i < 200; i++)
+            {
+                Assert.Single(module.PushOnePieceOfData(processId, Make.Input()));
+            }
+        }
+
+        [Fact]
         public void GetProcessResultsReturnsEveryResultByDataId()
         {
             var module = new OrganModule(Tasks());

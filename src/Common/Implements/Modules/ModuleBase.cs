@@ -180,7 +180,11 @@ namespace AI.Common.Implements
 
             var processResult = GetModelResults(e.Value);
 
-            _taskRequestIdAndProcessIds.TryRemove(taskRequestId, out var processId);
+            string processId;
+            while (!_taskRequestIdAndProcessIds.TryRemove(taskRequestId, out processId))
+            {
+                Thread.Sleep(1);
+            }
 
             _processingRequests[processId].UpdateProcessResult(taskRequestId, true, processResult);
 
