@@ -146,6 +146,9 @@ static Stats prepare(const ImageInfo* src, const ExtractInfo* e) {
         s.scaleR = e->scaleR; s.scaleG = e->scaleG; s.scaleB = e->scaleB;
         s.scaleImg = gray(s.scaleR, s.scaleG, s.scaleB);
     }
+    // the managed methods subtract only calculated means and divide only by calculated stds
+    if (e->meanValueType == UseDefinedData) s.meanR = s.meanG = s.meanB = s.meanImg = 0.0f;
+    if (e->scaleValueType == ConstantScale) s.scaleR = s.scaleG = s.scaleB = s.scaleImg = 1.0f;
     if (e->normalizationType != NormNone) {
         calcMinMax(src->data, size, s);
         s.minR -= s.meanR; s.maxR -= s.meanR; s.minG -= s.meanG; s.maxG -= s.meanG;

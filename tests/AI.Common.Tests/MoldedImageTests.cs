@@ -39,8 +39,8 @@ namespace AI.Common.Tests
             Assert.Equal(new[] { 3, 2, 6, 4 }, new[] { metas.ROIRectLeft, metas.ROIRectTop, metas.ROIRectWidth, metas.ROIRectHeight });
             Assert.Equal(new[] { 0, 0, 6, 4 }, new[] { metas.MoldLeft, metas.MoldTop, metas.MoldWidth, metas.MoldHeight });
             Assert.Equal(new[] { 4, 6, 3, 8, 12 }, new[] { metas.NetImgInputHeight, metas.NetImgInputWidth, metas.NetImgInputChannels, metas.OrigImgHeight, metas.OrigImgWidth });
-            // planes R, G, B of (value - mean) / scale
-            Assert.Equal(Repeat((10f, 24), (5f, 24), (0f, 24)), mold.DataBuffer);
+            // planes R, G, B of the values as they are: a defined mean is not subtracted, a constant scale does not divide
+            Assert.Equal(Repeat((30f, 24), (20f, 24), (10f, 24)), mold.DataBuffer);
         }
 
         [Fact]
@@ -79,7 +79,7 @@ namespace AI.Common.Tests
         [InlineData(EnumResizeMode.FitSmallSizeAndCrop, 20, 40, new[] { 0, 10, 20, 20 }, new[] { 0, 0, 10, 10 })]
         public void ResizeModesPlaceTheRoiInTheNetworkInput(EnumResizeMode mode, int width, int height, int[] roiLtwh, int[] moldLtwh)
         {
-            // grey 50 image, defined mean 20: the image reads 30 and the pad (filled with the mean) reads 0
+            // grey 50 image, defined mean 20: the image reads 50 and the pad (filled with the mean) reads 20
             var image = Image(width, height, (x, y) => Bgr(50, 50, 50));
             using var mold = Mold(10, 10, netC: 1, resize: mode, mean: new[] { 20f, 20f, 20f });
 
@@ -91,7 +91,7 @@ namespace AI.Common.Tests
             {
                 int x = i % 10, y = i / 10;
                 bool inMold = x >= m.MoldLeft && x < m.MoldLeft + m.MoldWidth && y >= m.MoldTop && y < m.MoldTop + m.MoldHeight;
-                Assert.Equal(inMold ? 30f : 0f, mold.DataBuffer[i], 3);
+                Assert.Equal(inMold ? 50f : 20f, mold.DataBuffer[i], 3);
             }
         }
 
@@ -119,7 +119,9 @@ namespace AI.Common.Tests
         [InlineData(1, EnumMeanValueType.CalcMeanImage, EnumScaleValueType.CalcStdImage, EnumNormalizationType.None,
             new[] { -0.7994f, 0.7994f })]
         [InlineData(3, EnumMeanValueType.UseDefinedData, EnumScaleValueType.ConstantScale, EnumNormalizationType.None,
-            new[] { 0f, 1f, 0f, 1f, 0f, 1f })]
+            new[] { 10f, 30f, 20f, 60f, 30f, 90f })]
+        [InlineData(3, EnumMeanValueType.UseDefinedData, EnumScaleValueType.CalcStdPerChannel, EnumNormalizationType.None,
+            new[] { 0.7071f, 2.1213f, 0.7071f, 2.1213f, 0.7071f, 2.1213f })]
         [InlineData(3, EnumMeanValueType.CalcMeanImage, EnumScaleValueType.CalcStdImage, EnumNormalizationType.MinMaxScalingImage,
             new[] { 0f, 0.25f, 0.125f, 0.625f, 0.25f, 1f })]
         public void MeanScaleAndNormalisationAreApplied(int channels, EnumMeanValueType meanType, EnumScaleValueType scaleType, EnumNormalizationType norm, float[] expected)

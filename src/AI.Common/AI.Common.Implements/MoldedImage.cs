@@ -433,11 +433,17 @@ namespace AI.Common.Implements
             {
                 CalcMinMax(out minR, out maxR, out minG, out maxG, out minB, out maxB, out minImg, out maxImg);
 
-                minImg -= meanImg;
-                maxImg -= meanImg;
+                if (_meanValueType != EnumMeanValueType.UseDefinedData)
+                {
+                    minImg -= meanImg;
+                    maxImg -= meanImg;
+                }
 
-                minImg /= scaleImg;
-                maxImg /= scaleImg;
+                if (_scaleValueType != EnumScaleValueType.ConstantScale)
+                {
+                    minImg /= scaleImg;
+                    maxImg /= scaleImg;
+                }
             }
 
             byte[] srcData = _resizedImage.DataBuffer;
@@ -457,9 +463,15 @@ namespace AI.Common.Implements
 
                     float valImg = PixelRGBToGray(valR, valG, valB);
 
-                    valImg -= meanImg;
+                    if (_meanValueType != EnumMeanValueType.UseDefinedData)
+                    {
+                        valImg -= meanImg;
+                    }
 
-                    valImg /= scaleImg;
+                    if (_scaleValueType != EnumScaleValueType.ConstantScale)
+                    {
+                        valImg /= scaleImg;
+                    }
 
                     if (_normalizationType != EnumNormalizationType.None)
                     {
@@ -559,23 +571,29 @@ namespace AI.Common.Implements
             {
                 CalcMinMax(out minR, out maxR, out minG, out maxG, out minB, out maxB, out minImg, out maxImg);
 
-                minR -= meanR;
-                maxR -= meanR;
-                minG -= meanG;
-                maxG -= meanG;
-                minB -= meanB;
-                maxB -= meanB;
-                minImg -= meanImg;
-                maxImg -= meanImg;
+                if (_meanValueType != EnumMeanValueType.UseDefinedData)
+                {
+                    minR -= meanR;
+                    maxR -= meanR;
+                    minG -= meanG;
+                    maxG -= meanG;
+                    minB -= meanB;
+                    maxB -= meanB;
+                    minImg -= meanImg;
+                    maxImg -= meanImg;
+                }
 
-                minR /= scaleR;
-                maxR /= scaleR;
-                minG /= scaleG;
-                maxG /= scaleG;
-                minB /= scaleB;
-                maxB /= scaleB;
-                minImg /= scaleImg;
-                maxImg /= scaleImg;
+                if (_scaleValueType != EnumScaleValueType.ConstantScale)
+                {
+                    minR /= scaleR;
+                    maxR /= scaleR;
+                    minG /= scaleG;
+                    maxG /= scaleG;
+                    minB /= scaleB;
+                    maxB /= scaleB;
+                    minImg /= scaleImg;
+                    maxImg /= scaleImg;
+                }
             }
 
             float[] meanChannels = new float[3];
@@ -645,9 +663,15 @@ namespace AI.Common.Implements
                         int offsetSrc = wxHxC + 3 * col + channel;
                         float valC = srcData[offsetSrc];
 
-                        valC -= meanChannels[channel];
+                        if (_meanValueType != EnumMeanValueType.UseDefinedData)
+                        {
+                            valC -= meanChannels[channel];
+                        }
 
-                        valC /= scaleChannels[channel];
+                        if (_scaleValueType != EnumScaleValueType.ConstantScale)
+                        {
+                            valC /= scaleChannels[channel];
+                        }
 
                         if (_normalizationType != EnumNormalizationType.None)
                         {
