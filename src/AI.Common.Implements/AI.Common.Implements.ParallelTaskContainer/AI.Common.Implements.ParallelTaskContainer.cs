@@ -51,6 +51,7 @@ namespace AI.Common.Implements
                 {
                     if (_origDatas.TryDequeue(out TaskContainerInput container))
                     {
+                        _busying = true;
                         DateTime processStartTime = DateTime.Now;
                         var data = container.InputData; // get process data and request id
                         var requestId = container.RequestId;
@@ -93,6 +94,8 @@ namespace AI.Common.Implements
 
                         _processTimes.Enqueue(processTime);
                         _waitTimes.Enqueue(waitTime);
+                        RemoveTimeSpansOutOfAverage();
+                        _busying = false;
 
                         //call process finished event
                         OnProcessFinish(new KeyValuePair<string, IInputData>(requestId, data));

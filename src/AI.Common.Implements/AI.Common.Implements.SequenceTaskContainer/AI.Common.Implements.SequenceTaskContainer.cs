@@ -51,6 +51,7 @@ namespace AI.Common.Implements
                 {
                     if (_origDatas.TryDequeue(out TaskContainerInput container))
                     {
+                        _busying = true;
                         DateTime processStartTime = DateTime.Now;
 
                         //get process data and request id
@@ -75,6 +76,8 @@ namespace AI.Common.Implements
 
                         _processTimes.Enqueue(processTime);
                         _waitTimes.Enqueue(waitTime);
+                        RemoveTimeSpansOutOfAverage();
+                        _busying = false;
 
                         //call process finished event
                         OnProcessFinish(new KeyValuePair<string, IInputData>(requestId, data));

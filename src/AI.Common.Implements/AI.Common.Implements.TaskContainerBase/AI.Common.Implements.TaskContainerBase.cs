@@ -181,6 +181,21 @@ namespace AI.Common.Implements
         }
 
         /// <summary>
+        /// Keep only the last AverageTimeSpanCalcNum process times and wait times
+        /// </summary>
+        protected void RemoveTimeSpansOutOfAverage()
+        {
+            while (_processTimes.Count > _averageTimeSpanCalcNum)
+            {
+                _processTimes.TryDequeue(out _);
+            }
+            while (_waitTimes.Count > _averageTimeSpanCalcNum)
+            {
+                _waitTimes.TryDequeue(out _);
+            }
+        }
+
+        /// <summary>
         /// Call the process finished event
         /// </summary>
         /// <param name="e">Process request Id and process output data pair</param>

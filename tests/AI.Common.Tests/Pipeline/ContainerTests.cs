@@ -66,6 +66,37 @@ namespace AI.Common.Tests
             Assert.Equal(new[] { "Lesions", "Organs" }, container.ResultKeyAndLabelGroups.Keys.OrderBy(k => k));
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void AContainerIsBusyingWhileItProcessesAndItsAveragesCoverTheLastRequests(bool sequence)
+        {
+            var gate = new ManualResetEventSlim();
+            var task = new UserTask("Organs", "Organs", (image, r, pre, index) =>
+            {
+                gate.Wait(3000);
+                return Array.Empty<IDetectedObject>();
+            });
+            var tasks = new List<ITaskContainer> { task };
+            TaskContainerBase container = sequence ? new SequenceTaskContainer(tasks) : new ParallelTaskContainer(tasks);
+            container.AverageTimeSpanCalcNum = 2;
+            var finishes = new Finishes(container);
+
+            var held = container.AddProcessRequest(Make.Input());
+            Assert.True(SpinWait.SpinUntil(() => task.Busying, 3000));
+            Assert.True(container.Busying);
+            Thread.Sleep(300);
+            gate.Set();
+            Assert.True(finishes.Wait(held));
+            Assert.False(container.Busying);
+            var slow = container.AverageProcessTime;
+            Make.Run(container, Make.Input());
+            Make.Run(container, Make.Input());
+
+            // the last two are quick: all three together would average at least a third of the first
+            Assert.True(container.AverageProcessTime < slow / 3);
+        }
+
         [Fact]
         public void ContainersNestAndMergeTheResultKeysAndLabelGroupsOfTheirTasks()
         {

@@ -88,6 +88,40 @@ namespace AI.Common.Tests
         }
 
         [Fact]
+        public void BusyingHoldsWhileAnyCopyProcessesAndTheAveragesCoverTheLastRequests()
+        {
+            var gate = new ManualResetEventSlim();
+            var task = new UserTask("Organs", "Organs", (image, region, pre, index) =>
+            {
+                if (image.Width == 8)
+                {
+                    gate.Wait(3000);
+                }
+                return Array.Empty<IDetectedObject>();
+            });
+            task.MaxParallelCopyNum = 2;
+            task.AverageTimeSpanCalcNum = 2;
+            var finishes = new Finishes(task);
+
+            var held = task.AddProcessRequest(new ImageInputData(Make.Image(8, 8)));
+            Assert.True(SpinWait.SpinUntil(() => task.Calls == 1, 3000));
+            // two requests waiting start the second copy, which processes both
+            var quick = new[] { task.AddProcessRequest(Make.Input()), task.AddProcessRequest(Make.Input()) };
+            Assert.True(quick.All(finishes.Wait));
+            Assert.True(task.Busying);
+            Thread.Sleep(300);
+            gate.Set();
+            Assert.True(finishes.Wait(held));
+            Assert.False(task.Busying);
+            var average = task.AverageProcessTime;
+            Make.Run(task, Make.Input());
+            Make.Run(task, Make.Input());
+
+            // the last two are quick: all five together would average at least two fifths of the held one and the one before
+            Assert.True(task.AverageProcessTime < average / 4);
+        }
+
+        [Fact]
         public void DisposeFinishesTheInputsStillWaitingAndReleasesTheNetworks()
         {
             var gate = new ManualResetEventSlim();

@@ -256,6 +256,7 @@ namespace AI.Common.Implements
                 {
                     TimeSpan time = DateTime.Now.Subtract(data.EnqueueTime);
                     _waitTimes.Enqueue(time);
+                    while (_waitTimes.Count > _averageTimeSpanCalcNum) _waitTimes.TryDequeue(out _);
 
                     OnProcessFinish(new KeyValuePair<string, IInputData>(data.RequestId, _origDatas[data.RequestId]));
 
@@ -350,6 +351,7 @@ namespace AI.Common.Implements
                 if (_processingDatas.Count > 0) 
                 {
                     if (!_processingDatas.TryDequeue(out var data)) continue;
+                    lock (_busyingLocker) { _busyingNum++; _busying = true; }
 
                     string requestId = data.RequestId;
                     IInputData origData = _origDatas[requestId];
@@ -494,6 +496,9 @@ namespace AI.Common.Implements
                     _processFinishTime = endTime;
                     _processTimes.Enqueue(spanTime);
                     _waitTimes.Enqueue(waitTime);
+                    while (_processTimes.Count > _averageTimeSpanCalcNum) _processTimes.TryDequeue(out _);
+                    while (_waitTimes.Count > _averageTimeSpanCalcNum) _waitTimes.TryDequeue(out _);
+                    lock (_busyingLocker) { _busying = --_busyingNum > 0; }
 
                     OnProcessFinish(new KeyValuePair<string, IInputData>(requestId, origData));
 
@@ -746,6 +751,10 @@ namespace AI.Common.Implements
         protected int _maxThreadNum = 1;
 
         protected volatile bool _busying = false;
+
+        protected int _busyingNum = 0;
+
+        protected readonly object _busyingLocker = new object();
 
         protected volatile bool _disposing = false;
 
