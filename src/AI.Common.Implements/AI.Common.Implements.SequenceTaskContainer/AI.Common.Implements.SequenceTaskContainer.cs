@@ -86,7 +86,7 @@ namespace AI.Common.Implements
                 else
                 {
                     _threadAwakeEvent.Reset();
-                    _threadAwakeEvent.WaitOne();
+                    if (_origDatas.Count == 0 && !_closing) _threadAwakeEvent.WaitOne();
                 }
             }
         }

@@ -516,7 +516,7 @@ namespace AI.Common.Implements
                 else 
                 {
                     _threadAwakeEvent.Reset();
-                    _threadAwakeEvent.WaitOne();
+                    if (_processingDatas.Count == 0 && !_disposing) _threadAwakeEvent.WaitOne();
                 }
             }
         }
