@@ -50,10 +50,11 @@ namespace AI.Common.Tests
             var module = new OrganModule(new UserTask("Organs", "Organs", (image, r, pre, index) => new IDetectedObject[] { Make.Object("Organs", "Liver") }));
             string processId = module.StartProcess();
 
-            for (int i = 0; i < 200; i++)
+            for (int i = 0; i < 3000; i++)
             {
                 Assert.Single(module.PushOnePieceOfData(processId, Make.Input()));
             }
+            module.EndProcess(processId);
         }
 
         [Fact]

@@ -186,11 +186,12 @@ namespace AI.Common.Implements
                 Thread.Sleep(1);
             }
 
-            _processingRequests[processId].UpdateProcessResult(taskRequestId, true, processResult);
+            var processRequest = _processingRequests[processId];
+            processRequest.UpdateProcessResult(taskRequestId, true, processResult);
 
             LogHelper.InfoLog("AIModule.OnTaskProcessFinish:", "ProcessId:" + processId, "TaskRequestId:" + taskRequestId);
 
-            if (_processingRequests[processId].IsAsync(taskRequestId) == false)
+            if (processRequest.IsAsync(taskRequestId) == false)
             {
                 while (!_waitingProcessFinishEvents.ContainsKey(taskRequestId))
                 {
@@ -203,9 +204,9 @@ namespace AI.Common.Implements
                 _waitingProcessFinishEvents[taskRequestId].Set();
             }
 
-            if (_processingRequests[processId].ProcessFinished() && _waitingProcessFinishEvents.ContainsKey(processId))
+            if (processRequest.ProcessFinished() && _waitingProcessFinishEvents.TryGetValue(processId, out var processFinishEvent))
             {
-                _waitingProcessFinishEvents[processId].Set();
+                processFinishEvent.Set();
             }
         }
 

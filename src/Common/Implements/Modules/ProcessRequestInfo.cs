@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -32,9 +33,9 @@ namespace AI.Common.Implements
             _extraInfo = extraInfo;
             _startTime = DateTime.Now;
             _lastUpdateTime = DateTime.Now;
-            _inputInferRequests = new Dictionary<string, bool>();
-            _results = new Dictionary<string, ResultDataInfo>();
-            _inputDataIds = new Dictionary<string, string>();
+            _inputInferRequests = new ConcurrentDictionary<string, bool>();
+            _results = new ConcurrentDictionary<string, ResultDataInfo>();
+            _inputDataIds = new ConcurrentDictionary<string, string>();
         }
 
         public void AddNewTaskRequestId(string taskRequestId, string dataId, bool async)
@@ -44,9 +45,9 @@ namespace AI.Common.Implements
                 throw new ArgumentException("Repeated taskRequestId.");
             }
 
-            _inputInferRequests.Add(taskRequestId, async);
-            _results.Add(taskRequestId, null);
-            _inputDataIds.Add(taskRequestId, dataId);
+            _inputInferRequests.TryAdd(taskRequestId, async);
+            _results.TryAdd(taskRequestId, null);
+            _inputDataIds.TryAdd(taskRequestId, dataId);
         }
 
         public void UpdateProcessResult(string taskRequestId, bool succeed, IDetectedObject[] processResult)
@@ -110,9 +111,9 @@ namespace AI.Common.Implements
         private Dictionary<string, object> _extraInfo;
         private DateTime _startTime;
         private DateTime _lastUpdateTime;
-        private Dictionary<string, bool> _inputInferRequests; // key:taskRequestId， value：async or not
-        private Dictionary<string, ResultDataInfo> _results; // key:taskRequestId， value：result or null
-        private Dictionary<string, string> _inputDataIds;  // key:taskRequestId， value：dataId
+        private ConcurrentDictionary<string, bool> _inputInferRequests; // key:taskRequestId， value：async or not
+        private ConcurrentDictionary<string, ResultDataInfo> _results; // key:taskRequestId， value：result or null
+        private ConcurrentDictionary<string, string> _inputDataIds;  // key:taskRequestId， value：dataId
         #endregion
     }
 
