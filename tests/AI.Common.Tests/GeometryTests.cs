@@ -101,6 +101,8 @@ namespace AI.Common.Tests
             Assert.False(sector.InShape(new Point2D(53, 47)));
             Assert.False(sector.InShape(new Point2D(40, 60)));
             Assert.True(new Sector(C, 300, 120, 10, 10).InShape(new Point2D(65, 45)));
+            // a negative span from 10 degrees starts at -20, that is 340
+            Assert.True(new Sector(C, 10, -30, 10, 10).InShape(new Point2D(65, 52)));
         }
 
         [Theory]
@@ -180,7 +182,7 @@ namespace AI.Common.Tests
             Assert.Empty(rect.OnControlPoint(new Point2D(60, 50), size));
             var rotate = new Dictionary<EnumGeometryControlPointType, float> { { EnumGeometryControlPointType.RotateControl, 3 } };
             Assert.Equal(new[] { 9 }, rect.OnControlPoint(new Point2D(60, 50), rotate));
-            Assert.Empty(rect.OnControlPoint(C));
+            Assert.Equal(new[] { 0 }, rect.OnControlPoint(C));
             var negative = new Dictionary<EnumGeometryControlPointType, float> { { EnumGeometryControlPointType.SizeControl, -1 } };
             Assert.Throws<ArgumentOutOfRangeException>(() => rect.OnControlPoint(C, negative));
         }

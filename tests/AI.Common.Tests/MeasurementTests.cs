@@ -84,6 +84,11 @@ namespace AI.Common.Tests
             var clone = (TransverseLongitudinalDiameterMeasurement)built.Clone();
             built.TransverseDiameterMarkPosition = HorizontalLine(0, 10);
             Assert.Equal(3, clone.TransverseDiameterValue.GetValue(EnumMeasureUnitNames.Centimeter), 9);
+
+            var half = new TransverseLongitudinalDiameterMeasurement { TransverseDiameterMarkPosition = HorizontalLine(0, 30) };
+            var halfClone = (TransverseLongitudinalDiameterMeasurement)half.Clone();
+            Assert.Equal(half.TransverseDiameterMarkPosition, halfClone.TransverseDiameterMarkPosition);
+            Assert.Null(halfClone.LongitudinalDiameterMarkPosition);
         }
 
         [Fact]
@@ -130,6 +135,7 @@ namespace AI.Common.Tests
             marked.MeasureMarks = new IGeometry[] { new Point(50, 0), Bottom(), Slices()[0], Slices()[1] };
             Assert.Equal(ExpectedVolume * 8, Volume(marked), 9);
             Assert.Equal(2, marked.Slices.Length);
+            Assert.Null(((LongAxisLeftVentricleVolumeMeasurement)new LongAxisLeftVentricleVolumeMeasurement().Clone()).ApexPoint);
         }
 
         [Fact]

@@ -31,6 +31,7 @@ namespace AI.Common.Implements
         protected ConcurrentDictionary<string, List<string>> _finishedRequestIds = new ConcurrentDictionary<string, List<string>>(); // Process finished request Id list
         protected Dictionary<string, ILabelGroup> _resultKeyAndLabelGroups = new Dictionary<string, ILabelGroup>(); // Result key to label group list
         protected Thread _processThread; // Process thread
+        protected readonly object _processThreadLocker = new object(); // Lets one caller at a time check and start the process thread
 
         /// <summary>
         /// Is the worker busying
@@ -153,11 +154,14 @@ namespace AI.Common.Implements
             _threadAwakeEvent.Set();
 
             //start thread
-            if (_processThread == null || !_processThread.IsAlive)
+            lock (_processThreadLocker)
             {
-                _processThread = new Thread(DoProcess);
-                _processThread.IsBackground = true;
-                _processThread.Start();
+                if (_processThread == null || !_processThread.IsAlive)
+                {
+                    _processThread = new Thread(DoProcess);
+                    _processThread.IsBackground = true;
+                    _processThread.Start();
+                }
             }
             return requestId;
         }

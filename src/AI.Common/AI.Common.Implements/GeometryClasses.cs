@@ -117,7 +117,7 @@ namespace AI.Common.Implements
         /// Get manipulated control point index.
         /// </summary>
         /// <param name="point">mouse position</param>
-        /// <param name="distanceTolerances">include type and its tolerance to select</param>
+        /// <param name="distanceTolerances">include type and its tolerance to select; null selects every type within 5, as OnContour does</param>
         /// <returns>control point index.</returns>
         public virtual int[] OnControlPoint(Point2D point, Dictionary<EnumGeometryControlPointType, float> distanceTolerances = null)
         {
@@ -140,7 +140,7 @@ namespace AI.Common.Implements
                 }
                 else
                 {
-                    tolerances.Add(type, 0.0f);
+                    tolerances.Add(type, distanceTolerances == null ? 5.0f : 0.0f);
                 }
             }
 

@@ -138,7 +138,7 @@ namespace AI.Common.Implements
 
         public override IMeasurement Clone()
         {
-            TransverseLongitudinalDiameterMeasurement m = new TransverseLongitudinalDiameterMeasurement((Line)this._markPosition1.Clone(), (Line)this._markPosition2.Clone(), this._cmPerPixel);
+            TransverseLongitudinalDiameterMeasurement m = new TransverseLongitudinalDiameterMeasurement((Line)this._markPosition1?.Clone(), (Line)this._markPosition2?.Clone(), this._cmPerPixel);
             return m;
         }
         #endregion

@@ -97,6 +97,43 @@ namespace AI.Common.Tests
             Assert.True(container.AverageProcessTime < slow / 3);
         }
 
+        /// <summary>
+        /// A sequence container that counts the workers it starts.
+        /// </summary>
+        private class CountingContainer : SequenceTaskContainer
+        {
+            public int Workers;
+
+            public CountingContainer(List<ITaskContainer> tasks) : base(tasks)
+            {
+            }
+
+            protected override void DoProcess()
+            {
+                Interlocked.Increment(ref Workers);
+                base.DoProcess();
+            }
+        }
+
+        [Fact]
+        public void RequestsAddedAtOnceStartOneWorker()
+        {
+            for (int i = 0; i < 50; i++)
+            {
+                var container = new CountingContainer(new List<ITaskContainer> { new UserTask("Organs", "Organs", (image, r, pre, index) => Array.Empty<IDetectedObject>()) });
+                var finishes = new Finishes(container);
+                var start = new Barrier(4);
+                var ids = new ConcurrentBag<string>();
+                var adders = Enumerable.Range(0, 4).Select(_ => new Thread(() => { start.SignalAndWait(); ids.Add(container.AddProcessRequest(Make.Input())); })).ToList();
+                adders.ForEach(t => t.Start());
+                adders.ForEach(t => t.Join());
+
+                Assert.True(ids.All(finishes.Wait));
+                Assert.Equal(1, container.Workers);
+                container.Dispose();
+            }
+        }
+
         [Fact]
         public void ContainersNestAndMergeTheResultKeysAndLabelGroupsOfTheirTasks()
         {

@@ -58,6 +58,29 @@ namespace AI.Common.Tests
         }
 
         [Fact]
+        public void ADataThatTimesOutHasNoResultAndTheNextIsStillAnswered()
+        {
+            var gate = new ManualResetEventSlim();
+            var module = new OrganModule(new UserTask("Organs", "Organs", (image, r, pre, index) =>
+            {
+                gate.Wait(3000);
+                return new IDetectedObject[] { Make.Object("Organs", "Liver") };
+            }));
+            module.TimeOutMillisecondsForOneData = 50;
+            module.TimeOutMillisecondsForOneProcess = 50;
+            string processId = module.StartProcess();
+            string asyncId = module.StartProcess();
+
+            Assert.Null(module.PushOnePieceOfData(processId, Make.Input()));
+            module.PushOnePieceOfDataAsync(asyncId, Make.Input());
+            Assert.Null(Assert.Single(module.GetProcessResults(asyncId)).Value);
+            gate.Set();
+            module.TimeOutMillisecondsForOneData = 5000;
+
+            Assert.Single(module.PushOnePieceOfData(processId, Make.Input()));
+        }
+
+        [Fact]
         public void GetProcessResultsReturnsEveryResultByDataId()
         {
             var module = new OrganModule(Tasks());

@@ -51,7 +51,26 @@ namespace AI.Common.Tests
                 Make.Run(task, Make.Frame("case1", 0.0));
                 Make.Run(task, Make.Frame("case1", 0.04));
                 Assert.Equal(2, task.Calls);
+
+                // once 80 s is processed, the frames more than 30 s before 40 s are out of the history
+                Make.Run(task, Make.Frame("case1", 40.0));
+                Make.Run(task, Make.Frame("case1", 80.0));
+                Make.Run(task, Make.Frame("case1", 0.04));
+                Assert.Equal(5, task.Calls);
             }
+        }
+
+        [Fact]
+        public void CopiesCleaningExpiredHistoryAtOnceDoNotCrash()
+        {
+            var task = LesionTask(true);
+            task.MaxParallelCopyNum = 2;
+            task.MaximumTimeSpanInMillisecondsForPredict = 0;
+            var finishes = new Finishes(task);
+
+            var ids = Enumerable.Range(0, 4000).Select(i => task.AddProcessRequest(Make.Frame("case" + i % 3, i))).ToArray();
+
+            Assert.True(ids.All(finishes.Wait));
         }
 
         [Fact]
@@ -73,6 +92,10 @@ namespace AI.Common.Tests
             Assert.Equal(new[] { 2, 1 }, byLabel.Select(t => t.Count));
             Assert.Same(nodule0, byLabel[0][0.0]);
             Assert.Equal(new[] { 1, 1, 1 }, unmovable.Select(t => t.Count));
+
+            var far = Make.Object("Lesions", "Nodule", new Rect(60, 60, 20, 20));
+            history[0.0] = new IDetectedObject[] { far, nodule0 };
+            Assert.Same(nodule0, new UserTask("Lesions", "Lesions", null).Track(history)[0][0.0]);
         }
 
         [Fact]

@@ -371,24 +371,24 @@ namespace AI.Common.Implements
                     if (continuityExtraInfo != null && continuityExtraInfo.IsVideo)
                     {
                         DataIdInfo dataIdInfo = new(continuityExtraInfo.CaseId, continuityExtraInfo.DataId);
-                        if (_resultsPerData.ContainsKey(dataIdInfo))
+                        if (_resultsPerData.TryGetValue(dataIdInfo, out var history))
                         {
-                            if (_resultsPerData[dataIdInfo].HasAvailableActualResultForRestore(continuityExtraInfo.FrameTimeStamp, out restoreResult) && _enableRestoreFromHistory)
+                            if (history.HasAvailableActualResultForRestore(continuityExtraInfo.FrameTimeStamp, out restoreResult) && _enableRestoreFromHistory)
                             {
                                 state = EnumProcessState.RestoreFromHistory;
                             }
                             else
                             {
-                                bool hasHistoryResult = _resultsPerData[dataIdInfo].HasAvailableActualResultsForPredict(_maximumTimeSpanInMillisecondsForPredict, _minimumActualResultsCountForPredict, out historyResults);
+                                bool hasHistoryResult = history.HasAvailableActualResultsForPredict(_maximumTimeSpanInMillisecondsForPredict, _minimumActualResultsCountForPredict, out historyResults);
 
-                                var tempTime = DateTime.Now - _resultsPerData[dataIdInfo].LastActualResultTime;
+                                var tempTime = DateTime.Now - history.LastActualResultTime;
                                 if (tempTime.TotalMilliseconds < _minimumProcessIntervalMilliseconds & hasHistoryResult && _enablePredictFromHistory) 
                                 {
                                     state = EnumProcessState.Predict;
                                 }
                             }
 
-                            resultsPerData = _resultsPerData[dataIdInfo];
+                            resultsPerData = history;
                         }
                         else
                         {
@@ -507,7 +507,7 @@ namespace AI.Common.Implements
                     //Clean expired result per data cache
                     foreach(var key in _resultsPerData.Keys)
                     {
-                        if((DateTime.Now - _resultsPerData[key].LastUpdateTime).TotalMilliseconds > _maximumTimeSpanInMillisecondsForPredict)
+                        if(_resultsPerData.TryGetValue(key, out var perData) && (DateTime.Now - perData.LastUpdateTime).TotalMilliseconds > _maximumTimeSpanInMillisecondsForPredict)
                         {
                             _resultsPerData.TryRemove(key, out var temp);
                         }
@@ -617,6 +617,7 @@ namespace AI.Common.Implements
 
                         Rect rect0 = currentObject.BoundingBox.Contour.BoundingBox();
                         float maxIou = float.MinValue;
+                        int maxIndex = 0;
                         for (int k = 0; k < num3; ++k)
                         {
                             if (tracedObjectsSameLabel[k].BoundingBox == null || tracedObjectsSameLabel[k].BoundingBox.Contour == null)
@@ -628,13 +629,14 @@ namespace AI.Common.Implements
                             if (currentIou > maxIou)
                             {
                                 maxIou = currentIou;
+                                maxIndex = k;
                             }
                         }
 
                         if (maxIou >= iou)
                         {
-                            trackResult.Add(sampleTimeStamp, tracedObjectsSameLabel[0]);
-                            currentObject = tracedObjectsSameLabel[0];
+                            trackResult.Add(sampleTimeStamp, tracedObjectsSameLabel[maxIndex]);
+                            currentObject = tracedObjectsSameLabel[maxIndex];
                             if (!usedObjectsInOtherFrames.ContainsKey(sampleTimeStamp))
                             {
                                 usedObjectsInOtherFrames.Add(sampleTimeStamp, new List<IDetectedObject>());
@@ -858,9 +860,21 @@ namespace AI.Common.Implements
                 foreach(double timeStamp in _actualResults.Keys)
                 {
                     double timeSpan = _lastActualResultTimeStamp - timeStamp;
-                    if(timeSpan >= 0 && timeSpan <= maximumTimeSpan * 0.001)
+                    if(timeSpan >= 0 && timeSpan <= maximumTimeSpan * 0.001 && _actualResults.TryGetValue(timeStamp, out var actualResult))
                     {
-                        results.Add(timeStamp, _actualResults[timeStamp]);
+                        results.Add(timeStamp, actualResult);
+                    }
+                    else if (timeSpan > maximumTimeSpan * 0.001)
+                    {
+                        _actualResults.TryRemove(timeStamp, out _);
+                    }
+                }
+
+                foreach (double timeStamp in _predictResults.Keys)
+                {
+                    if (_lastActualResultTimeStamp - timeStamp > maximumTimeSpan * 0.001)
+                    {
+                        _predictResults.TryRemove(timeStamp, out _);
                     }
                 }
 
@@ -871,9 +885,8 @@ namespace AI.Common.Implements
 
             public bool HasAvailableActualResultForRestore(double timeStamp, out IDetectedObject[] result)
             {
-                if (_actualResults.ContainsKey(timeStamp))
+                if (_actualResults.TryGetValue(timeStamp, out result))
                 {
-                    result = _actualResults[timeStamp];
                     return true;
                 }
 

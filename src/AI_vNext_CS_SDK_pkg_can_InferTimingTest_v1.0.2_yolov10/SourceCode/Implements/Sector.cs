@@ -499,18 +499,19 @@ namespace AI.Common.Implements
             float d = Point2D.Distance(point, _centerOfArc);
             float l = 360 - (float)MathHelper.FastAtan2(point.Y - _centerOfArc.Y,
                 point.X - _centerOfArc.X);
-            if (_startAngle + _angleSpan > 360)
+            float startAngle = (_startAngle % 360 + 360) % 360; // a negative span can leave the start below 0
+            if (startAngle + _angleSpan > 360)
             {
                 return (d >= _startRadius - distanceTolerance && d <= _startRadius + _radiusSpan + distanceTolerance &&
-                        l >= _startAngle &&
+                        l >= startAngle &&
                         l <= 360) ||
-                       (l >= 0 && l <= _startAngle + _angleSpan - 360 &&
+                       (l >= 0 && l <= startAngle + _angleSpan - 360 &&
                         d >= _startRadius - distanceTolerance &&
                         d <= _startRadius + _radiusSpan + distanceTolerance);
             }
 
             return d >= _startRadius - distanceTolerance && d <= _startRadius + _radiusSpan + distanceTolerance &&
-                   l >= _startAngle && l <= _startAngle + _angleSpan;
+                   l >= startAngle && l <= startAngle + _angleSpan;
         }
 
         public override void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint)

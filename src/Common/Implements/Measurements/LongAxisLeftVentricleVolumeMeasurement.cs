@@ -126,7 +126,7 @@ namespace AI.Common.Implements
                 slicesArray[i] = (Line)_slices[i].Clone();
             }
 
-            return new LongAxisLeftVentricleVolumeMeasurement((Point)_apexPoint.Clone(), (Line)_bottomLine.Clone(), slicesArray, _cmPerPixel);
+            return new LongAxisLeftVentricleVolumeMeasurement((Point)_apexPoint?.Clone(), (Line)_bottomLine?.Clone(), slicesArray, _cmPerPixel);
         }
 
 

@@ -110,7 +110,7 @@ namespace AI.Common.Implements
 
             var result = _processingRequests[processId].GetProcessResult(taskRequestId);
             
-            _waitingProcessFinishEvents.TryRemove(taskRequestId, out var e);
+            // OnTaskProcessFinish removes the waiting event, also when it comes after a time out
 
             return result;
         }
@@ -199,9 +199,9 @@ namespace AI.Common.Implements
                 }
             }
 
-            if (_waitingProcessFinishEvents.ContainsKey(taskRequestId))
+            if (_waitingProcessFinishEvents.TryRemove(taskRequestId, out var waitingEvent))
             {
-                _waitingProcessFinishEvents[taskRequestId].Set();
+                waitingEvent.Set();
             }
 
             if (processRequest.ProcessFinished() && _waitingProcessFinishEvents.TryGetValue(processId, out var processFinishEvent))

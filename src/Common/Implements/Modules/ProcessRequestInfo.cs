@@ -68,7 +68,7 @@ namespace AI.Common.Implements
                 throw new ArgumentException("Unexpected taskRequestId.");
             }
 
-            return _results[taskRequestId].Results;
+            return _results[taskRequestId]?.Results;
         }
         
         public string GetDataId(string taskRequestId)
