@@ -138,8 +138,7 @@ namespace AI.Common.Implements
 
         public override IMeasurement Clone()
         {
-            TransverseLongitudinalDiameterMeasurement m = new TransverseLongitudinalDiameterMeasurement((Line)this._markPosition1?.Clone(), (Line)this._markPosition2?.Clone(), this._cmPerPixel);
-            return m;
+            return new TransverseLongitudinalDiameterMeasurement((Line)this._markPosition1?.Clone(), (Line)this._markPosition2?.Clone(), this._cmPerPixel);
         }
         #endregion
     }
