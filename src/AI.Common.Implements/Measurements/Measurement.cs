@@ -237,9 +237,9 @@ namespace AI.Common.Implements
                 throw new ArgumentException("measureMarks should be an array consist of 2 line for a TwoIndependentLengthMeasurementBase.");
             }
 
-            foreach (var m in this._measureMarks)
+            foreach (var mark in this._measureMarks)
             {
-                if (m == null || m.GetType() != typeof(Line))
+                if (mark == null || mark.GetType() != typeof(Line))
                 {
                     throw new ArgumentException("measureMarks should be an array consist of 2 line for a TwoIndependentLengthMeasurementBase.");
                 }
