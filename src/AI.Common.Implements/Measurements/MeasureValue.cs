@@ -15,7 +15,7 @@ namespace AI.Common.Implements
 
         public abstract IMeasureValues Clone();
 
-        public double GetValue(EnumMeasureUnitNames unit, double precision = 0.000001)
+        public double GetValue(EnumMeasureUnitNames unit, double precision = MathHelper.DoublePrecision)
         {
             if (!this._validUnitConvertRatios.ContainsKey(unit))
             {
@@ -160,7 +160,7 @@ namespace AI.Common.Implements
             {
                 throw new ArgumentOutOfRangeException(nameof(unit), "Unexpected unit for RatioMeasureValue.");
             }
-            if (Math.Abs(value2) < 0.000001)
+            if (Math.Abs(value2) < MathHelper.DoublePrecision)
                 this._value = double.NaN;
             else
                 this._value = value1 / value2;
