@@ -308,7 +308,7 @@ namespace AI.Common.Implements
 
         private double CalculateLeftVentricleVolume(Point apexPoint, Line bottomLine, Line[] slices, double cmPerPixel)
         {
-            double leftVentricleVolumeInCMM = 0;
+            double leftVentricleVolumeInCm3 = 0;
             if (apexPoint?.GetType() == typeof(Point) && bottomLine?.GetType() == typeof(Line) && slices?.GetType() == typeof(Line[]) == true && slices != null && slices.Length > 0 && cmPerPixel > 0)
             {
                 var distanceLeftVentricularToBasalDisk = Point2D.Distance(apexPoint.Position, bottomLine.Center);
@@ -324,10 +324,10 @@ namespace AI.Common.Implements
                 }
                 double diskVolume = Math.Pow(cmPerPixel, 3) * Math.PI / 4 / slices.Length;
                 //volume = disk area*distance between slide * scale between pixel to cm
-                leftVentricleVolumeInCMM = accumulationDsq * distanceLeftVentricularToBasalDisk * diskVolume;
+                leftVentricleVolumeInCm3 = accumulationDsq * distanceLeftVentricularToBasalDisk * diskVolume;
             }
 
-            return leftVentricleVolumeInCMM; 
+            return leftVentricleVolumeInCm3; 
         }
        
         #endregion
