@@ -309,7 +309,7 @@ namespace AI.Common.Implements
         private double CalculateLeftVentricleVolume(Point apexPoint, Line bottomLine, Line[] slices, double cmPerPixel)
         {
             double leftVentricleVolumeInCm3 = 0;
-            if (apexPoint?.GetType() == typeof(Point) && bottomLine?.GetType() == typeof(Line) && slices?.GetType() == typeof(Line[]) == true && slices != null && slices.Length > 0 && cmPerPixel > 0)
+            if (apexPoint?.GetType() == typeof(Point) && bottomLine?.GetType() == typeof(Line) && slices?.GetType() == typeof(Line[]) && slices != null && slices.Length > 0 && cmPerPixel > 0)
             {
                 var distanceLeftVentricularToBasalDisk = Point2D.Distance(apexPoint.Position, bottomLine.Center);
 
