@@ -87,7 +87,7 @@ namespace AI.Common.Implements
             Rect roiRect;
             if (_rectRoiIndex != -1 && _rectRoiIndex < image.ROIs.Length)
             {
-                roiRect = (Rect)image.ROIs[_rectRoiIndex].BoundingBox;
+                roiRect = image.ROIs[_rectRoiIndex].BoundingBox;
                 if (_rectExpandSize != 0)
                 {
                     roiRect = ChangeRectSize(roiRect, _rectExpandSize, image.Image.Width, image.Image.Height);
