@@ -1177,9 +1177,7 @@ namespace AI.Common.Implements
             int imageWidthDilated = roiDilatedRight - roiDilatedLeft;
             int imageHightDilated = roiDilatedBottom - roiDilatedTop;
 
-            Rect dilatedRoi = new Rect(roiDilatedLeft, roiDilatedTop, imageWidthDilated, imageHightDilated);
-
-            return dilatedRoi;
+            return new Rect(roiDilatedLeft, roiDilatedTop, imageWidthDilated, imageHightDilated);
         }
 
         #endregion //private 方法
