@@ -100,7 +100,7 @@ namespace AI.Common.Implements
         public IDetectedObject Clone()
         {
             ILabel label = null;
-            IGeometry bounBox = null;
+            IGeometry boundingBox = null;
             IContour contour = null;
             IDescription description = null;
             IMeasurement[] measurements = Array.Empty<IMeasurement>();
@@ -112,7 +112,7 @@ namespace AI.Common.Implements
 
             if (_boundingBox != null)
             {
-                bounBox = _boundingBox.Clone();
+                boundingBox = _boundingBox.Clone();
             }
 
             if (_contour != null)
@@ -134,7 +134,7 @@ namespace AI.Common.Implements
                 }
             }
 
-            return new DetectedObject(label, _score, bounBox, contour, description, measurements);
+            return new DetectedObject(label, _score, boundingBox, contour, description, measurements);
         }
     }
 }
