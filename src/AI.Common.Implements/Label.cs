@@ -82,8 +82,7 @@ namespace AI.Common.Implements
                     extraInfos.Add(info);
                 }
             }
-            var cloneObj = new Label(this._name, this._index, this._groupName, extraInfos);
-            return cloneObj;
+            return new Label(this._name, this._index, this._groupName, extraInfos);
         }
 
         public override string ToString()
@@ -212,8 +211,7 @@ namespace AI.Common.Implements
 
         public ILabel GetLabel(int labelIndex)
         {
-            var label = this._labels.Find(a => a.Index == labelIndex);
-            return label;
+            return this._labels.Find(a => a.Index == labelIndex);
         }
 
         public bool ContainsLabel(int index)
