@@ -25,8 +25,7 @@ namespace AI.Common.Implements
             {
                 if (_value != value)
                 {
-                    var allPossibleValues = this.PossibleValues;
-                    if (!allPossibleValues.Contains(value))
+                    if (!this.PossibleValues.Contains(value))
                     {
                         throw new ArgumentException("Unexpected LabelExtraInfo value.");
                     }
