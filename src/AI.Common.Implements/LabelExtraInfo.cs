@@ -48,13 +48,13 @@ namespace AI.Common.Implements
         {
             get
             {
-                var strs = new List<string>();
+                var possibleValues = new List<string>();
                 var names = Enum.GetValues(typeof(EnumLesionMalignantDegree));
                 foreach (var name in names)
                 {
-                    strs.Add(name.ToString());
+                    possibleValues.Add(name.ToString());
                 }
-                return strs;
+                return possibleValues;
             }
         }
 
@@ -136,13 +136,13 @@ namespace AI.Common.Implements
         {
             get
             {
-                var strs = new List<string>();
+                var possibleValues = new List<string>();
                 var names = Enum.GetValues(typeof(EnumLesionInvolvedScope));
                 foreach (var name in names)
                 {
-                    strs.Add(name.ToString());
+                    possibleValues.Add(name.ToString());
                 }
-                return strs;
+                return possibleValues;
             }
         }
 
