@@ -1175,9 +1175,9 @@ namespace AI.Common.Implements
             roiDilatedBottom = Math.Min(Math.Max(roiDilatedBottom, 0), imageHeight);
 
             int imageWidthDilated = roiDilatedRight - roiDilatedLeft;
-            int imageHightDilated = roiDilatedBottom - roiDilatedTop;
+            int imageHeightDilated = roiDilatedBottom - roiDilatedTop;
 
-            return new Rect(roiDilatedLeft, roiDilatedTop, imageWidthDilated, imageHightDilated);
+            return new Rect(roiDilatedLeft, roiDilatedTop, imageWidthDilated, imageHeightDilated);
         }
 
         #endregion //private 方法
