@@ -85,14 +85,14 @@ namespace AI.Common.Implements
         {
             get 
             {
-                TimeSpan[] array = _processTimes.ToArray();
-                int num = array.Length;
-                if (num <= 0) return TimeSpan.Zero;
+                TimeSpan[] processTimes = _processTimes.ToArray();
+                int count = processTimes.Length;
+                if (count <= 0) return TimeSpan.Zero;
 
                 TimeSpan result = TimeSpan.Zero;
-                foreach(TimeSpan item in array) result += item;
+                foreach(TimeSpan time in processTimes) result += time;
 
-                return TimeSpan.FromMilliseconds(result.TotalMilliseconds / num);
+                return TimeSpan.FromMilliseconds(result.TotalMilliseconds / count);
             }
         }
 
@@ -100,14 +100,14 @@ namespace AI.Common.Implements
         {
             get 
             {
-                TimeSpan[] array = _waitTimes.ToArray();
-                int num = array.Length;
-                if (num <= 0) return TimeSpan.Zero;
+                TimeSpan[] waitTimes = _waitTimes.ToArray();
+                int count = waitTimes.Length;
+                if (count <= 0) return TimeSpan.Zero;
 
                 TimeSpan result = TimeSpan.Zero;
-                foreach (TimeSpan item in array) result += item;
+                foreach (TimeSpan time in waitTimes) result += time;
 
-                return TimeSpan.FromMilliseconds(result.TotalMilliseconds / num);
+                return TimeSpan.FromMilliseconds(result.TotalMilliseconds / count);
             }
         }
 
