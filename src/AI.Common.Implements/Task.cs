@@ -41,20 +41,20 @@ namespace AI.Common.Implements
 
                 lock (_inferNetLocker)
                 {
-                    int num = _inferNets.Count;
-                    if (num > 0 && num < _maxThreadNum)
+                    int copyCount = _inferNets.Count;
+                    if (copyCount > 0 && copyCount < _maxThreadNum)
                     {
-                        for (int i = num; i < _maxThreadNum; ++i)
+                        for (int i = copyCount; i < _maxThreadNum; ++i)
                         {
                             Dictionary<string, IInferenceNetwork> nets = _inferNets[0];
 
-                            Dictionary<string, IInferenceNetwork> temp = new();
+                            Dictionary<string, IInferenceNetwork> netsCopy = new();
                             foreach(string name in nets.Keys)
                             {
-                                temp.Add(name, nets[name].Clone());
+                                netsCopy.Add(name, nets[name].Clone());
                             }
 
-                            _inferNets.Add(temp);
+                            _inferNets.Add(netsCopy);
                         }
                     }
                 }
@@ -312,13 +312,13 @@ namespace AI.Common.Implements
                 {
                     for (int i = 1; i < _maxThreadNum; ++i)
                     {
-                        Dictionary<string, IInferenceNetwork> temp = new();
+                        Dictionary<string, IInferenceNetwork> netsCopy = new();
                         foreach (string name in nets.Keys)
                         {
-                            temp.Add(name, nets[name].Clone());
+                            netsCopy.Add(name, nets[name].Clone());
                         }
 
-                        _inferNets.Add(temp);
+                        _inferNets.Add(netsCopy);
                     }
                 }
             }
