@@ -164,15 +164,15 @@ namespace AI.Common.Implements
                     continue;
                 }
 
-                IDetectedObject[] temps = (IDetectedObject[])input.GetExtendData(key);
+                IDetectedObject[] detectedObjects = (IDetectedObject[])input.GetExtendData(key);
 
 
                 List<IDetectedObject> objects = new();
-                foreach (IDetectedObject temp in temps)
+                foreach (IDetectedObject detectedObject in detectedObjects)
                 {
-                    if (_preResultKeyAndLabelNames[key].ContainsKey(temp.Label.GroupName) && _preResultKeyAndLabelNames[key][temp.Label.GroupName].Contains(temp.Label.Name))
+                    if (_preResultKeyAndLabelNames[key].ContainsKey(detectedObject.Label.GroupName) && _preResultKeyAndLabelNames[key][detectedObject.Label.GroupName].Contains(detectedObject.Label.Name))
                     {
-                        objects.Add(temp);
+                        objects.Add(detectedObject);
                     }
                 }
 
@@ -184,13 +184,13 @@ namespace AI.Common.Implements
 
             ImageInputData inputData = input as ImageInputData;
 
-            TaskInput pro = new(inputData.Image, recognizedObjects, DateTime.Now, id, imageRegion, inputData.ContinuityExtraInfo, inputData.MeasuringScaleExtraInfo);
-            _processingDatas.Enqueue(pro);
+            TaskInput taskInput = new(inputData.Image, recognizedObjects, DateTime.Now, id, imageRegion, inputData.ContinuityExtraInfo, inputData.MeasuringScaleExtraInfo);
+            _processingDatas.Enqueue(taskInput);
 
             _threadAwakeEvent.Set();
 
-            int num = Math.Min(_maxThreadNum, _processingDatas.Count);
-            for (int i = 0; i < num; ++i)
+            int threadCount = Math.Min(_maxThreadNum, _processingDatas.Count);
+            for (int i = 0; i < threadCount; ++i)
             {
                 lock (_processThreadLocker)
                 {
