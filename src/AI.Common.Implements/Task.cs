@@ -226,10 +226,10 @@ namespace AI.Common.Implements
             _threadAwakeEvent.Set();
 
             //Wait All process thread to exit
-            bool ok = true;
+            bool anyThreadAlive = true;
             while (true)
             {
-                ok = false;
+                anyThreadAlive = false;
                 lock (_processThreadLocker)
                 {
                     for(int i = 0; i < _processThreads.Count;++i)
@@ -237,12 +237,12 @@ namespace AI.Common.Implements
                         Thread thread = _processThreads[i];
                         if (thread != null && thread.IsAlive) 
                         {
-                            ok = true;
+                            anyThreadAlive = true;
                             break;
                         }
                     }
                 }
-                if (!ok) break;
+                if (!anyThreadAlive) break;
 
                 Thread.Sleep(10);
             }
@@ -429,13 +429,13 @@ namespace AI.Common.Implements
                                 OnLogWrite(new LogEventArgs(EnumLogType.Debug, new string[] { Name + ".DoProcess.Failed", "RequestId = " + requestId }));
                             }
                             
-                            IUltrasoundImageRegion regoin = new LinearArrayUltrasoundImageRegion(image.Height / 2, image.Height, image.Width / 2, image.Width, image.Width, 0);
+                            IUltrasoundImageRegion region = new LinearArrayUltrasoundImageRegion(image.Height / 2, image.Height, image.Width / 2, image.Width, image.Width, 0);
                             if(results != null && results.Length > 0)
                             {
-                                regoin = (IUltrasoundImageRegion)results[0].BoundingBox;
+                                region = (IUltrasoundImageRegion)results[0].BoundingBox;
                             }
                             origData.RegistExtendDataKeyAndValueType(_resultKey, typeof(IUltrasoundImageRegion));
-                            origData.AddExtendData(_resultKey, regoin);
+                            origData.AddExtendData(_resultKey, region);
                         }
                     }
                     else
