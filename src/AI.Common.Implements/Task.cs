@@ -531,8 +531,8 @@ namespace AI.Common.Implements
             List<Dictionary<double, IDetectedObject>> trackResults = TrackObjectsFromHistoryResults(detectedObjects);
             if (trackResults != null)
             {
-                int num = trackResults.Count;
-                for (int i = 0; i < num; ++i)
+                int trackCount = trackResults.Count;
+                for (int i = 0; i < trackCount; ++i)
                 {
                     IDetectedObject result = PredictWithTrackResult(trackResults[i], timeStamp);
 
@@ -572,17 +572,17 @@ namespace AI.Common.Implements
         {
             List<Dictionary<double, IDetectedObject>> trackResults = new();
             List<double> timeStamps = detectedObjects.Keys.ToList();
-            int num = timeStamps.Count;
-            if (num <= 0) return trackResults;
+            int frameCount = timeStamps.Count;
+            if (frameCount <= 0) return trackResults;
             timeStamps.Sort();
             timeStamps.Reverse();
 
             IDetectedObject[] object0 = detectedObjects[timeStamps[0]];
             if (object0 == null) return trackResults;
 
-            int num2 = object0.Length;
+            int objectCount = object0.Length;
             Dictionary<double, List<IDetectedObject>> usedObjectsInOtherFrames = new();
-            for (int i = 0; i < num2; ++i)
+            for (int i = 0; i < objectCount; ++i)
             {
                 IDetectedObject currentObject = object0[i];
                 if (currentObject.BoundingBox == null || currentObject.BoundingBox.Contour == null)
@@ -593,7 +593,7 @@ namespace AI.Common.Implements
                 Dictionary<double, IDetectedObject> trackResult = new();
                 trackResult.Add(timeStamps[0], currentObject);
 
-                for (int j = 1; j < num; ++j)
+                for (int j = 1; j < frameCount; ++j)
                 {
                     double sampleTimeStamp = timeStamps[j];
 
@@ -601,11 +601,11 @@ namespace AI.Common.Implements
 
                     if (usedObjectsInOtherFrames.ContainsKey(sampleTimeStamp))
                     {
-                        foreach (IDetectedObject temp in usedObjectsInOtherFrames[sampleTimeStamp])
+                        foreach (IDetectedObject usedObject in usedObjectsInOtherFrames[sampleTimeStamp])
                         {
-                            if (tracedObjectsSameLabel.Contains(temp))
+                            if (tracedObjectsSameLabel.Contains(usedObject))
                             {
-                                tracedObjectsSameLabel.Remove(temp);
+                                tracedObjectsSameLabel.Remove(usedObject);
                             }
                         }
                     }
@@ -613,12 +613,12 @@ namespace AI.Common.Implements
 
                     if (tracedObjectsSameLabel?.Count > 0)
                     {
-                        int num3 = tracedObjectsSameLabel.Count;
+                        int candidateCount = tracedObjectsSameLabel.Count;
 
                         Rect rect0 = currentObject.BoundingBox.Contour.BoundingBox();
                         float maxIou = float.MinValue;
                         int maxIndex = 0;
-                        for (int k = 0; k < num3; ++k)
+                        for (int k = 0; k < candidateCount; ++k)
                         {
                             if (tracedObjectsSameLabel[k].BoundingBox == null || tracedObjectsSameLabel[k].BoundingBox.Contour == null)
                             {
@@ -664,8 +664,8 @@ namespace AI.Common.Implements
             IDetectedObject[] object0 = detectedObjects[timeStamps[0]];
             if (object0 == null) return trackResults;
 
-            int num2 = object0.Length;
-            for (int i = 0; i < num2; ++i)
+            int objectCount = object0.Length;
+            for (int i = 0; i < objectCount; ++i)
             {
                 Dictionary<double, IDetectedObject> trackResult = new();
                 trackResult.Add(timeStamps[0], object0[i]);
