@@ -381,8 +381,7 @@ namespace AI.Common.Implements
                             {
                                 bool hasHistoryResult = history.HasAvailableActualResultsForPredict(_maximumTimeSpanInMillisecondsForPredict, _minimumActualResultsCountForPredict, out historyResults);
 
-                                var tempTime = DateTime.Now - history.LastActualResultTime;
-                                if (tempTime.TotalMilliseconds < _minimumProcessIntervalMilliseconds & hasHistoryResult && _enablePredictFromHistory) 
+                                if ((DateTime.Now - history.LastActualResultTime).TotalMilliseconds < _minimumProcessIntervalMilliseconds & hasHistoryResult && _enablePredictFromHistory) 
                                 {
                                     state = EnumProcessState.Predict;
                                 }
