@@ -260,7 +260,7 @@ namespace AI.Common.Implements
 
                     OnProcessFinish(new KeyValuePair<string, IInputData>(data.RequestId, _origDatas[data.RequestId]));
 
-                    _origDatas.TryRemove(data.RequestId, out var input);
+                    _origDatas.TryRemove(data.RequestId, out _);
                 }
             }
 
@@ -501,14 +501,14 @@ namespace AI.Common.Implements
 
                     OnProcessFinish(new KeyValuePair<string, IInputData>(requestId, origData));
 
-                    _origDatas.TryRemove(requestId, out var input);
+                    _origDatas.TryRemove(requestId, out _);
 
                     //Clean expired result per data cache
                     foreach(var key in _resultsPerData.Keys)
                     {
                         if(_resultsPerData.TryGetValue(key, out var perData) && (DateTime.Now - perData.LastUpdateTime).TotalMilliseconds > _maximumTimeSpanInMillisecondsForPredict)
                         {
-                            _resultsPerData.TryRemove(key, out var temp);
+                            _resultsPerData.TryRemove(key, out _);
                         }
                     }
                 }

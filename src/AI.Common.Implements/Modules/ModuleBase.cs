@@ -77,7 +77,7 @@ namespace AI.Common.Implements
             }
             foreach (var pid in pids)
             {
-                _processingRequests.TryRemove(pid, out var r);
+                _processingRequests.TryRemove(pid, out _);
             }
 
 
@@ -131,7 +131,7 @@ namespace AI.Common.Implements
         
         public virtual void EndProcess(string processId)
         {
-            _processingRequests.TryRemove(processId, out var r);
+            _processingRequests.TryRemove(processId, out _);
         }
 
         public virtual IReadOnlyDictionary<string, IDetectedObject[]> GetProcessResults(string processId)
@@ -165,7 +165,7 @@ namespace AI.Common.Implements
             }
 
             
-            _waitingProcessFinishEvents.TryRemove(processId, out var e);
+            _waitingProcessFinishEvents.TryRemove(processId, out _);
 
             return results;
         }
