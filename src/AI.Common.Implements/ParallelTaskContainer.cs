@@ -60,8 +60,8 @@ namespace AI.Common.Implements
                         Dictionary<string, string> subRequestIds = new Dictionary<string, string>();
                         foreach (var t in _tasks)
                         {
-                            var sturctIdResults = t.AddProcessRequest(data);
-                            subRequestIds.Add(t.Name, sturctIdResults);
+                            var subRequestId = t.AddProcessRequest(data);
+                            subRequestIds.Add(t.Name, subRequestId);
                         }
                         // waiting for all subrequests process finished
                         while (true)
