@@ -135,16 +135,16 @@ namespace AI.Common.Implements
                 roiRect.width = lesionRoi.Width;
                 roiRect.height = lesionRoi.Height;
 
-                var hadler1 = GCHandle.Alloc(image.DataBuffer, GCHandleType.Pinned);
-                hadler1.AddrOfPinnedObject();
-                var hadler2 = GCHandle.Alloc(contourPoints, GCHandleType.Pinned);
-                IntPtr ptr2 = hadler2.AddrOfPinnedObject();
+                var imageHandle = GCHandle.Alloc(image.DataBuffer, GCHandleType.Pinned);
+                imageHandle.AddrOfPinnedObject();
+                var contourHandle = GCHandle.Alloc(contourPoints, GCHandleType.Pinned);
+                IntPtr contourPointsPtr = contourHandle.AddrOfPinnedObject();
 
                 StructCppAxisPoint axisPt = new StructCppAxisPoint();
-                MyLesionAxisProcess(roiRect, contourLen, ptr2, ref axisPt);
+                MyLesionAxisProcess(roiRect, contourLen, contourPointsPtr, ref axisPt);
 
-                if (hadler1.IsAllocated) hadler1.Free();
-                if (hadler2.IsAllocated) hadler2.Free();
+                if (imageHandle.IsAllocated) imageHandle.Free();
+                if (contourHandle.IsAllocated) contourHandle.Free();
 
                 // Single instance
                 Point2D horizonPoint1 = axisPt.horizonPt1, horizonPoint2 = axisPt.horizonPt2, verticalPoint1 = axisPt.verticalPt1, verticalPoint2 = axisPt.verticalPt2;
