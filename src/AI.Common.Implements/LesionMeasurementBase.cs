@@ -147,8 +147,7 @@ namespace AI.Common.Implements
                 if (contourHandle.IsAllocated) contourHandle.Free();
 
                 // Single instance
-                Point2D horizonPoint1 = axisPt.horizonPt1, horizonPoint2 = axisPt.horizonPt2, verticalPoint1 = axisPt.verticalPt1, verticalPoint2 = axisPt.verticalPt2;
-                IMeasurement measurement = new TransverseLongitudinalDiameterMeasurement(new Line(horizonPoint1, horizonPoint2), new Line(verticalPoint1, verticalPoint2));
+                IMeasurement measurement = new TransverseLongitudinalDiameterMeasurement(new Line(axisPt.horizonPt1, axisPt.horizonPt2), new Line(axisPt.verticalPt1, axisPt.verticalPt2));
                 measurements = new IMeasurement[1] { measurement };
                 return true;
             }
