@@ -218,14 +218,14 @@ namespace AI.Common.Implements
             var x = point.X;
             var y = point.Y;
 
-            var srt_a = Math.Pow(_axesWidth / 2 + distanceTolerance, 2);
-            var srt_b = Math.Pow(_axesHeight / 2 + distanceTolerance, 2);
+            var squaredSemiWidth = Math.Pow(_axesWidth / 2 + distanceTolerance, 2);
+            var squaredSemiHeight = Math.Pow(_axesHeight / 2 + distanceTolerance, 2);
 
 
-            var xCos_ySin = Math.Pow(cos * (x - x0) + sin * (y - y0), 2);
-            var yCos_xSin_ = Math.Pow(sin * (x0 - x) + cos * (y - y0), 2);
+            var squaredRotatedX = Math.Pow(cos * (x - x0) + sin * (y - y0), 2);
+            var squaredRotatedY = Math.Pow(sin * (x0 - x) + cos * (y - y0), 2);
 
-            var value = xCos_ySin / srt_a + yCos_xSin_ / srt_b;
+            var value = squaredRotatedX / squaredSemiWidth + squaredRotatedY / squaredSemiHeight;
             return value <= 1.0;
         }
 
