@@ -82,11 +82,11 @@ namespace AI.Common.Implements
             get { return _width; }
             set
             {
-                var tempWidth = value < 0 ? 0 : value;
+                var width = value < 0 ? 0 : value;
 
-                if (!MathHelper.AlmostEqual(_width, tempWidth))
+                if (!MathHelper.AlmostEqual(_width, width))
                 {
-                    _width = tempWidth;
+                    _width = width;
                     OnValueChange();
                 }
             }
@@ -103,11 +103,11 @@ namespace AI.Common.Implements
             get { return _height; }
             set
             {
-                var tempHeight = value < 0 ? 0 : value;
+                var height = value < 0 ? 0 : value;
 
-                if (!MathHelper.AlmostEqual(_height, tempHeight))
+                if (!MathHelper.AlmostEqual(_height, height))
                 {
-                    _height = tempHeight;
+                    _height = height;
                     OnValueChange();
                 }
             }
@@ -217,32 +217,32 @@ namespace AI.Common.Implements
             _cornerRightDown.Y = _center.Y + (int)(0.5F * _height * cos - 0.5F * _width * sin);
 
             //获取轮廓点集
-            var point1 = ContourHelper.PointsOnTheLine(_cornerLeftUp, _cornerRightUp, EnumLineType.EightNeighborhood);
-            var point2 = ContourHelper.PointsOnTheLine(_cornerRightUp, _cornerRightDown, EnumLineType.EightNeighborhood);
-            var point3 = ContourHelper.PointsOnTheLine(_cornerRightDown, _cornerLeftDown, EnumLineType.EightNeighborhood);
-            var point4 = ContourHelper.PointsOnTheLine(_cornerLeftDown, _cornerLeftUp, EnumLineType.EightNeighborhood);
+            var upSide = ContourHelper.PointsOnTheLine(_cornerLeftUp, _cornerRightUp, EnumLineType.EightNeighborhood);
+            var rightSide = ContourHelper.PointsOnTheLine(_cornerRightUp, _cornerRightDown, EnumLineType.EightNeighborhood);
+            var downSide = ContourHelper.PointsOnTheLine(_cornerRightDown, _cornerLeftDown, EnumLineType.EightNeighborhood);
+            var leftSide = ContourHelper.PointsOnTheLine(_cornerLeftDown, _cornerLeftUp, EnumLineType.EightNeighborhood);
 
-            Point2D[] points = new Point2D[point1.Length + point2.Length + point3.Length + point4.Length - 4];
+            Point2D[] points = new Point2D[upSide.Length + rightSide.Length + downSide.Length + leftSide.Length - 4];
 
             var pointCount = 0;
-            for (int i = 1; i < point1.Length; i++)
+            for (int i = 1; i < upSide.Length; i++)
             {
-                points[pointCount] = point1[i];
+                points[pointCount] = upSide[i];
                 pointCount++;
             }
-            for (int i = 1; i < point2.Length; i++)
+            for (int i = 1; i < rightSide.Length; i++)
             {
-                points[pointCount] = point2[i];
+                points[pointCount] = rightSide[i];
                 pointCount++;
             }
-            for (int i = 1; i < point3.Length; i++)
+            for (int i = 1; i < downSide.Length; i++)
             {
-                points[pointCount] = point3[i];
+                points[pointCount] = downSide[i];
                 pointCount++;
             }
-            for (int i = 1; i < point4.Length; i++)
+            for (int i = 1; i < leftSide.Length; i++)
             {
-                points[pointCount] = point4[i];
+                points[pointCount] = leftSide[i];
                 pointCount++;
             }
 
