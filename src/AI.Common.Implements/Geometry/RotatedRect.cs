@@ -412,8 +412,8 @@ namespace AI.Common.Implements
                     double directionInRadian = MathHelper.DegreeToRadian(controlPoint.Direction - _angle);
                     double directionX = Math.Cos(directionInRadian);
                     double directionY = Math.Sin(directionInRadian);
-                    int signX = Math.Abs(directionX) < 1e-6 ? 0 : Math.Sign(directionX);
-                    int signY = Math.Abs(directionY) < 1e-6 ? 0 : Math.Sign(directionY);
+                    int signX = Math.Abs(directionX) < MathHelper.DoublePrecision ? 0 : Math.Sign(directionX);
+                    int signY = Math.Abs(directionY) < MathHelper.DoublePrecision ? 0 : Math.Sign(directionY);
                     //拖动量在自身坐标系中的分量
                     int dragX = dragEndPoint.X - dragStartPoint.X;
                     int dragY = dragEndPoint.Y - dragStartPoint.Y;

@@ -65,7 +65,7 @@ namespace AI.Common.Implements
             get { return _startAngle; }
             set
             {
-                if (!MathHelper.AlmostEqual(_startAngle, value, 1e-6f))
+                if (!MathHelper.AlmostEqual(_startAngle, value, MathHelper.FloatPrecision))
                 {
                     _startAngle = value;
                     OnValueChange();
@@ -87,7 +87,7 @@ namespace AI.Common.Implements
                     throw new ArgumentException("AngleSpan", "AngleSpan should be greater than 0.");
                 }
 
-                if (!MathHelper.AlmostEqual(_angleSpan, value, 1e-6f))
+                if (!MathHelper.AlmostEqual(_angleSpan, value, MathHelper.FloatPrecision))
                 {
                     _angleSpan = value;
                     OnValueChange();
@@ -104,7 +104,7 @@ namespace AI.Common.Implements
             get { return _startRadius; }
             set
             {
-                if (!MathHelper.AlmostEqual(_startRadius, value, 1e-6f))
+                if (!MathHelper.AlmostEqual(_startRadius, value, MathHelper.FloatPrecision))
                 {
                     _startRadius = value;
                     OnValueChange();
@@ -126,7 +126,7 @@ namespace AI.Common.Implements
                     throw new ArgumentException("RadiusSpan", "RadiusSpan should be greater than 0.");
                 }
 
-                if (!MathHelper.AlmostEqual(_radiusSpan, value, 1e-6f))
+                if (!MathHelper.AlmostEqual(_radiusSpan, value, MathHelper.FloatPrecision))
                 {
                     _radiusSpan = value;
                     OnValueChange();
@@ -416,10 +416,10 @@ namespace AI.Common.Implements
             }
 
             return one.CenterOfArc == other.CenterOfArc &&
-                   MathHelper.AlmostEqual(one.StartAngle, other.StartAngle, 1e-6f) &&
-                   MathHelper.AlmostEqual(one.AngleSpan, other.AngleSpan, 1e-6f) &&
-                   MathHelper.AlmostEqual(one.StartRadius, other.StartRadius, 1e-6f) &&
-                   MathHelper.AlmostEqual(one.RadiusSpan, other.RadiusSpan, 1e-6f);
+                   MathHelper.AlmostEqual(one.StartAngle, other.StartAngle, MathHelper.FloatPrecision) &&
+                   MathHelper.AlmostEqual(one.AngleSpan, other.AngleSpan, MathHelper.FloatPrecision) &&
+                   MathHelper.AlmostEqual(one.StartRadius, other.StartRadius, MathHelper.FloatPrecision) &&
+                   MathHelper.AlmostEqual(one.RadiusSpan, other.RadiusSpan, MathHelper.FloatPrecision);
         }
 
         public static bool operator ==(Sector left, Sector right)
