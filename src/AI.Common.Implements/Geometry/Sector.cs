@@ -252,9 +252,9 @@ namespace AI.Common.Implements
             _controlPoints = new GeometryControlPoint[1];
             _controlPoints[0] = new GeometryControlPoint(EnumGeometryControlPointType.PositionControl, _centerOfArc,
                 0);
-            double rectangleaToXAngle = 90 - (360 - (_startAngle + 0.5 * _angleSpan));
+            double rectangleToXAngle = 90 - (360 - (_startAngle + 0.5 * _angleSpan));
             _boundingBox = CalculateSectorExternalRectangle(_startUp, _endUp, _startDown, _endDown, _centerOfArc,
-                arcDown, _angleSpan, rectangleaToXAngle);
+                arcDown, _angleSpan, rectangleToXAngle);
         }
 
         /// <summary>
@@ -267,10 +267,10 @@ namespace AI.Common.Implements
         /// <param name="centerOfArc">Coordinates of the center of the arc</param>
         /// <param name="arcDown">Points on the Sector's outer arc</param>
         /// <param name="angleSpan">The central angle of an arc is the angle between two radii drawn to the ends of the arc.</param>
-        /// <param name="rectangleaToXAngle">The angle between the outer rectangle and the X-axis</param>
+        /// <param name="rectangleToXAngle">The angle between the outer rectangle and the X-axis</param>
         /// <returns></returns>
         private RotatedRect CalculateSectorExternalRectangle(Point2D startUp, Point2D endUp, Point2D startDown,
-            Point2D endDown, Point2D centerOfArc, Point2D[] arcDown, float angleSpan, double rectangleaToXAngle)
+            Point2D endDown, Point2D centerOfArc, Point2D[] arcDown, float angleSpan, double rectangleToXAngle)
         {
             ContourHelper.GetSlopeAndIntercept(startUp, endUp, out double slope, out double intercept); //Slope of line
             Point2D middlePoint = arcDown[arcDown.Length / 2]; //Midpoint of the outer arc
@@ -319,9 +319,9 @@ namespace AI.Common.Implements
             else
             {
                 //If the central angle is greater than one hundred eighty degrees, use the tangency points on the inner arc's chord line
-                double d = Math.Sqrt(Math.Pow(crossPoint.X - centerOfArc.X, 2) +
+                double distance = Math.Sqrt(Math.Pow(crossPoint.X - centerOfArc.X, 2) +
                                      Math.Pow(crossPoint.Y - centerOfArc.Y, 2));
-                GetSectorTangencyPoint(startUp, endUp, centerOfArc, d,
+                GetSectorTangencyPoint(startUp, endUp, centerOfArc, distance,
                     out double firstUpArcTangencyPointX,
                     out double firstUpArcTangencyPointY,
                     out double secondUpArcTangencyPointX,
@@ -339,7 +339,7 @@ namespace AI.Common.Implements
             return new RotatedRect(new Point2D((int)rectangleOriX, (int)rectangleOriY),
                 (float)height,
                 (float)width,
-                (float)rectangleaToXAngle);
+                (float)rectangleToXAngle);
         }
 
         /// <summary>
@@ -496,30 +496,30 @@ namespace AI.Common.Implements
         public override bool InShape(Point2D point, float distanceTolerance = 0.0f)
         {
             base.InShape(point, distanceTolerance);
-            float d = Point2D.Distance(point, _centerOfArc);
-            float l = 360 - (float)MathHelper.FastAtan2(point.Y - _centerOfArc.Y,
+            float distance = Point2D.Distance(point, _centerOfArc);
+            float pointAngle = 360 - (float)MathHelper.FastAtan2(point.Y - _centerOfArc.Y,
                 point.X - _centerOfArc.X);
             float startAngle = (_startAngle % 360 + 360) % 360; // a negative span can leave the start below 0
             if (startAngle + _angleSpan > 360)
             {
-                return (d >= _startRadius - distanceTolerance && d <= _startRadius + _radiusSpan + distanceTolerance &&
-                        l >= startAngle &&
-                        l <= 360) ||
-                       (l >= 0 && l <= startAngle + _angleSpan - 360 &&
-                        d >= _startRadius - distanceTolerance &&
-                        d <= _startRadius + _radiusSpan + distanceTolerance);
+                return (distance >= _startRadius - distanceTolerance && distance <= _startRadius + _radiusSpan + distanceTolerance &&
+                        pointAngle >= startAngle &&
+                        pointAngle <= 360) ||
+                       (pointAngle >= 0 && pointAngle <= startAngle + _angleSpan - 360 &&
+                        distance >= _startRadius - distanceTolerance &&
+                        distance <= _startRadius + _radiusSpan + distanceTolerance);
             }
 
-            return d >= _startRadius - distanceTolerance && d <= _startRadius + _radiusSpan + distanceTolerance &&
-                   l >= startAngle && l <= startAngle + _angleSpan;
+            return distance >= _startRadius - distanceTolerance && distance <= _startRadius + _radiusSpan + distanceTolerance &&
+                   pointAngle >= startAngle && pointAngle <= startAngle + _angleSpan;
         }
 
         public override void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint)
         {
-            int cx = dragEndPoint.X - dragStartPoint.X;
-            int cy = dragEndPoint.Y - dragStartPoint.Y;
-            CenterOfArc = new Point2D(_controlPoints[0].Position.X + cx,
-                _controlPoints[0].Position.Y + cy);
+            int dragX = dragEndPoint.X - dragStartPoint.X;
+            int dragY = dragEndPoint.Y - dragStartPoint.Y;
+            CenterOfArc = new Point2D(_controlPoints[0].Position.X + dragX,
+                _controlPoints[0].Position.Y + dragY);
         }
 
         public override void DragControlPoint(int controlPointIndex, Point2D dragStartPoint, Point2D dragEndPoint)
