@@ -438,9 +438,8 @@ namespace AI.Common.Implements
         /// <returns>Hash code.</returns>
         public override int GetHashCode()
         {
-            string tmpStr = string.Format("{0}-{1}-{2:F3}-{3:F3}-{4:F3}-{5:F3}", _centerOfArc.X, _centerOfArc.Y,
-                _startAngle, _angleSpan, _startRadius, _radiusSpan);
-            return tmpStr.GetHashCode();
+            return string.Format("{0}-{1}-{2:F3}-{3:F3}-{4:F3}-{5:F3}", _centerOfArc.X, _centerOfArc.Y,
+                _startAngle, _angleSpan, _startRadius, _radiusSpan).GetHashCode();
         }
 
         public override string ToString()
