@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Runtime.Serialization;
 using AI.Common.Interface;
-using SerializeDeserializeHelper = AI.Common.Interface.SerializeDeserializeHelper;
 
 namespace AI.Common.Implements
 {
