@@ -287,12 +287,12 @@ namespace AI.Common.Implements
             byte[] bs;
             using (MemoryStream ms = new MemoryStream())
             {
-                AI.Common.Interface.AIStreamWriter m_Writer = new AI.Common.Interface.AIStreamWriter(ms);
-                m_Writer.WriteInt(_center.X);
-                m_Writer.WriteInt(_center.Y);
-                m_Writer.WriteFloat(_horizontalSideLength);
-                m_Writer.WriteFloat(_slantSideLength);
-                m_Writer.WriteFloat(_angle);
+                AI.Common.Interface.AIStreamWriter writer = new AI.Common.Interface.AIStreamWriter(ms);
+                writer.WriteInt(_center.X);
+                writer.WriteInt(_center.Y);
+                writer.WriteFloat(_horizontalSideLength);
+                writer.WriteFloat(_slantSideLength);
+                writer.WriteFloat(_angle);
                 bs = ms.ToArray();
             }
             return bs;
@@ -304,12 +304,12 @@ namespace AI.Common.Implements
             using (MemoryStream ms = new MemoryStream(bytes))
             {
                 ms.Position = 0;
-                AI.Common.Interface.AIStreamReader m_Reader = new AI.Common.Interface.AIStreamReader(ms);
-                int centerX = m_Reader.ReadInt();
-                int centerY = m_Reader.ReadInt();
-                float horizontalSideLength = m_Reader.ReadFloat();
-                float slantSideLength = m_Reader.ReadFloat();
-                float angle = m_Reader.ReadFloat();
+                AI.Common.Interface.AIStreamReader reader = new AI.Common.Interface.AIStreamReader(ms);
+                int centerX = reader.ReadInt();
+                int centerY = reader.ReadInt();
+                float horizontalSideLength = reader.ReadFloat();
+                float slantSideLength = reader.ReadFloat();
+                float angle = reader.ReadFloat();
                 ret = new Parallelogram(new Point2D(centerX, centerY), horizontalSideLength, slantSideLength, angle);
             }
             return ret;

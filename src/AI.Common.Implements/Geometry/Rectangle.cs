@@ -271,11 +271,11 @@ namespace AI.Common.Implements
             byte[] bs;
             using (MemoryStream ms = new MemoryStream())
             {
-                AI.Common.Interface.AIStreamWriter m_Writer = new AI.Common.Interface.AIStreamWriter(ms);
-                m_Writer.WriteInt(_center.X);
-                m_Writer.WriteInt(_center.Y);
-                m_Writer.WriteFloat(_width);
-                m_Writer.WriteFloat(_height);
+                AI.Common.Interface.AIStreamWriter writer = new AI.Common.Interface.AIStreamWriter(ms);
+                writer.WriteInt(_center.X);
+                writer.WriteInt(_center.Y);
+                writer.WriteFloat(_width);
+                writer.WriteFloat(_height);
                 bs = ms.ToArray();
             }
             return bs;
@@ -287,11 +287,11 @@ namespace AI.Common.Implements
             using (MemoryStream ms = new MemoryStream(bytes))
             {
                 ms.Position = 0;
-                AI.Common.Interface.AIStreamReader m_Reader = new AI.Common.Interface.AIStreamReader(ms);
-                int centerX = m_Reader.ReadInt();
-                int centerY = m_Reader.ReadInt();
-                float width = m_Reader.ReadFloat();
-                float height = m_Reader.ReadFloat();
+                AI.Common.Interface.AIStreamReader reader = new AI.Common.Interface.AIStreamReader(ms);
+                int centerX = reader.ReadInt();
+                int centerY = reader.ReadInt();
+                float width = reader.ReadFloat();
+                float height = reader.ReadFloat();
                 ret = new Rectangle(new Point2D(centerX, centerY), width, height);
             }
             return ret;

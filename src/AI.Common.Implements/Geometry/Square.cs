@@ -225,10 +225,10 @@ namespace AI.Common.Implements
             byte[] bs;
             using (MemoryStream ms = new MemoryStream())
             {
-                AI.Common.Interface.AIStreamWriter m_Writer = new AI.Common.Interface.AIStreamWriter(ms);
-                m_Writer.WriteInt(_center.X);
-                m_Writer.WriteInt(_center.Y);
-                m_Writer.WriteFloat(_sideLength);
+                AI.Common.Interface.AIStreamWriter writer = new AI.Common.Interface.AIStreamWriter(ms);
+                writer.WriteInt(_center.X);
+                writer.WriteInt(_center.Y);
+                writer.WriteFloat(_sideLength);
                 bs = ms.ToArray();
             }
             return bs;
@@ -240,10 +240,10 @@ namespace AI.Common.Implements
             using (MemoryStream ms = new MemoryStream(bytes))
             {
                 ms.Position = 0;
-                AI.Common.Interface.AIStreamReader m_Reader = new AI.Common.Interface.AIStreamReader(ms);
-                int centerX = m_Reader.ReadInt();
-                int centerY = m_Reader.ReadInt();
-                float sideLength = m_Reader.ReadFloat();
+                AI.Common.Interface.AIStreamReader reader = new AI.Common.Interface.AIStreamReader(ms);
+                int centerX = reader.ReadInt();
+                int centerY = reader.ReadInt();
+                float sideLength = reader.ReadFloat();
                 ret = new Square(new AI.Common.Interface.Point2D(centerX, centerY), sideLength);
             }
             return ret;
