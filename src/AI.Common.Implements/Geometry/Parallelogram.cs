@@ -317,7 +317,7 @@ namespace AI.Common.Implements
 
         public override bool InShape(Point2D point, float distanceTolerance = 0)
         {
-            var baseInShape = base.InShape(point, distanceTolerance); // 判断是否圈选了几何图形
+            base.InShape(point, distanceTolerance); // 判断是否圈选了几何图形
 
             return ContourHelper.IsPointInPolygonRayMethod(new Point2D[] { _leftUp, _rightUp, _rightDown, _leftDown }, point);
         }

@@ -251,7 +251,7 @@ namespace AI.Common.Implements
 
         public override bool InShape(AI.Common.Interface.Point2D point, float distanceTolerance = 0)
         {
-            var baseInShape = base.InShape(point, distanceTolerance); // 判断是否圈选了几何图形
+            base.InShape(point, distanceTolerance); // 判断是否圈选了几何图形
             return point.X <= _rightDown.X + distanceTolerance && point.X >= _leftUp.X - distanceTolerance && point.Y >= _leftUp.Y - distanceTolerance && point.Y <= _rightDown.Y + distanceTolerance;
         }
 
