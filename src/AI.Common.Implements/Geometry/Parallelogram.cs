@@ -274,12 +274,12 @@ namespace AI.Common.Implements
 
         public override string ToString()
         {
-            return AI.Common.Interface.SerializeDeserializeHelper.SerializeToJsonString<Parallelogram>(this);
+            return SerializeDeserializeHelper.SerializeToJsonString<Parallelogram>(this);
         }
 
         public static Parallelogram FromString(string str)
         {
-            return AI.Common.Interface.SerializeDeserializeHelper.DeserializeJsonResult<Parallelogram>(str);
+            return SerializeDeserializeHelper.DeserializeJsonResult<Parallelogram>(str);
         }
 
         public byte[] ToBytes()
@@ -287,7 +287,7 @@ namespace AI.Common.Implements
             byte[] bs;
             using (MemoryStream ms = new MemoryStream())
             {
-                AI.Common.Interface.AIStreamWriter writer = new AI.Common.Interface.AIStreamWriter(ms);
+                AIStreamWriter writer = new AIStreamWriter(ms);
                 writer.WriteInt(_center.X);
                 writer.WriteInt(_center.Y);
                 writer.WriteFloat(_horizontalSideLength);
@@ -304,7 +304,7 @@ namespace AI.Common.Implements
             using (MemoryStream ms = new MemoryStream(bytes))
             {
                 ms.Position = 0;
-                AI.Common.Interface.AIStreamReader reader = new AI.Common.Interface.AIStreamReader(ms);
+                AIStreamReader reader = new AIStreamReader(ms);
                 int centerX = reader.ReadInt();
                 int centerY = reader.ReadInt();
                 float horizontalSideLength = reader.ReadFloat();
@@ -329,7 +329,7 @@ namespace AI.Common.Implements
             Center = new Point2D(_center.X + moveX, _center.Y + moveY);
         }
 
-        public override AI.Common.Interface.IGeometry Clone()
+        public override IGeometry Clone()
         {
             return new Parallelogram(_center, _horizontalSideLength, _slantSideLength, _angle);
         }

@@ -258,12 +258,12 @@ namespace AI.Common.Implements
 
         public override string ToString()
         {
-            return AI.Common.Interface.SerializeDeserializeHelper.SerializeToJsonString<Rectangle>(this);
+            return SerializeDeserializeHelper.SerializeToJsonString<Rectangle>(this);
         }
 
         public static Rectangle FromString(string str)
         {
-            return AI.Common.Interface.SerializeDeserializeHelper.DeserializeJsonResult<Rectangle>(str);
+            return SerializeDeserializeHelper.DeserializeJsonResult<Rectangle>(str);
         }
 
         public byte[] ToBytes()
@@ -271,7 +271,7 @@ namespace AI.Common.Implements
             byte[] bs;
             using (MemoryStream ms = new MemoryStream())
             {
-                AI.Common.Interface.AIStreamWriter writer = new AI.Common.Interface.AIStreamWriter(ms);
+                AIStreamWriter writer = new AIStreamWriter(ms);
                 writer.WriteInt(_center.X);
                 writer.WriteInt(_center.Y);
                 writer.WriteFloat(_width);
@@ -287,7 +287,7 @@ namespace AI.Common.Implements
             using (MemoryStream ms = new MemoryStream(bytes))
             {
                 ms.Position = 0;
-                AI.Common.Interface.AIStreamReader reader = new AI.Common.Interface.AIStreamReader(ms);
+                AIStreamReader reader = new AIStreamReader(ms);
                 int centerX = reader.ReadInt();
                 int centerY = reader.ReadInt();
                 float width = reader.ReadFloat();
@@ -310,7 +310,7 @@ namespace AI.Common.Implements
             Center = new Point2D(_center.X + moveX, _center.Y + moveY);
         }
 
-        public override AI.Common.Interface.IGeometry Clone()
+        public override IGeometry Clone()
         {
             return new Rectangle(_center, _width, _height);
         }

@@ -14,7 +14,7 @@ namespace AI.Common.Implements
         /// <summary>
         /// 矩形中心点
         /// </summary>
-        private AI.Common.Interface.Point2D _center;
+        private Point2D _center;
 
         /// <summary>
         /// 矩形边长
@@ -24,22 +24,22 @@ namespace AI.Common.Implements
         /// <summary>
         /// 左上顶点
         /// </summary>
-        private AI.Common.Interface.Point2D _leftUp;
+        private Point2D _leftUp;
 
         /// <summary>
         /// 右上顶点
         /// </summary>
-        private AI.Common.Interface.Point2D _rightUp;
+        private Point2D _rightUp;
 
         /// <summary>
         /// 左下顶点
         /// </summary>
-        private AI.Common.Interface.Point2D _leftDown;
+        private Point2D _leftDown;
 
         /// <summary>
         /// 右下顶点
         /// </summary>
-        private AI.Common.Interface.Point2D _rightDown;
+        private Point2D _rightDown;
 
         #endregion variables
 
@@ -49,7 +49,7 @@ namespace AI.Common.Implements
         /// 矩形中心点
         /// </summary>
         [DataMember]
-        public AI.Common.Interface.Point2D Center
+        public Point2D Center
         {
             get { return _center; }
             set
@@ -82,22 +82,22 @@ namespace AI.Common.Implements
         /// <summary>
         /// 左上顶点
         /// </summary>
-        public AI.Common.Interface.Point2D LeftUp => _leftUp;
+        public Point2D LeftUp => _leftUp;
 
         /// <summary>
         /// 右上顶点
         /// </summary>
-        public AI.Common.Interface.Point2D RightUp => _rightUp;
+        public Point2D RightUp => _rightUp;
 
         /// <summary>
         /// 左下顶点
         /// </summary>
-        public AI.Common.Interface.Point2D LeftDown => _leftDown;
+        public Point2D LeftDown => _leftDown;
 
         /// <summary>
         /// 右下顶点
         /// </summary>
-        public AI.Common.Interface.Point2D RightDown => _rightDown;
+        public Point2D RightDown => _rightDown;
 
         #endregion public properties
 
@@ -108,15 +108,15 @@ namespace AI.Common.Implements
         /// </summary>
         /// <param name="center">中心点</param>
         /// <param name="sideLength">边长</param>
-        public Square(AI.Common.Interface.Point2D center, float sideLength)
+        public Square(Point2D center, float sideLength)
         {
             _center = center;
             _sideLength = sideLength;
             int halfLength = (int)(0.5 * _sideLength);
-            _leftUp = new AI.Common.Interface.Point2D(_center.X - halfLength, _center.Y - halfLength);
-            _rightUp = new AI.Common.Interface.Point2D(_center.X + halfLength, _center.Y - halfLength);
-            _leftDown = new AI.Common.Interface.Point2D(_center.X - halfLength, _center.Y + halfLength);
-            _rightDown = new AI.Common.Interface.Point2D(_center.X + halfLength, _center.Y + halfLength);
+            _leftUp = new Point2D(_center.X - halfLength, _center.Y - halfLength);
+            _rightUp = new Point2D(_center.X + halfLength, _center.Y - halfLength);
+            _leftDown = new Point2D(_center.X - halfLength, _center.Y + halfLength);
+            _rightDown = new Point2D(_center.X + halfLength, _center.Y + halfLength);
             OnValueChange();
         }
 
@@ -130,15 +130,15 @@ namespace AI.Common.Implements
         private void OnValueChange()
         {
             int halfLength = (int)(0.5 * _sideLength);
-            _leftUp = new AI.Common.Interface.Point2D(_center.X - halfLength, _center.Y - halfLength);
-            _rightUp = new AI.Common.Interface.Point2D(_center.X + halfLength, _center.Y - halfLength);
-            _leftDown = new AI.Common.Interface.Point2D(_center.X - halfLength, _center.Y + halfLength);
-            _rightDown = new AI.Common.Interface.Point2D(_center.X + halfLength, _center.Y + halfLength);
-            AI.Common.Interface.Point2D[] upSide = ContourHelper.PointsOnTheLine(_leftUp, _rightUp, EnumLineType.EightNeighborhood);
-            AI.Common.Interface.Point2D[] rightSide = ContourHelper.PointsOnTheLine(_rightUp, _rightDown, EnumLineType.EightNeighborhood);
-            AI.Common.Interface.Point2D[] downSide = ContourHelper.PointsOnTheLine(_rightDown, _leftDown, EnumLineType.EightNeighborhood);
-            AI.Common.Interface.Point2D[] leftSide = ContourHelper.PointsOnTheLine(_leftDown, _leftUp, EnumLineType.EightNeighborhood);
-            AI.Common.Interface.Point2D[] points = new AI.Common.Interface.Point2D[upSide.Length + rightSide.Length + downSide.Length + leftSide.Length - 4];
+            _leftUp = new Point2D(_center.X - halfLength, _center.Y - halfLength);
+            _rightUp = new Point2D(_center.X + halfLength, _center.Y - halfLength);
+            _leftDown = new Point2D(_center.X - halfLength, _center.Y + halfLength);
+            _rightDown = new Point2D(_center.X + halfLength, _center.Y + halfLength);
+            Point2D[] upSide = ContourHelper.PointsOnTheLine(_leftUp, _rightUp, EnumLineType.EightNeighborhood);
+            Point2D[] rightSide = ContourHelper.PointsOnTheLine(_rightUp, _rightDown, EnumLineType.EightNeighborhood);
+            Point2D[] downSide = ContourHelper.PointsOnTheLine(_rightDown, _leftDown, EnumLineType.EightNeighborhood);
+            Point2D[] leftSide = ContourHelper.PointsOnTheLine(_leftDown, _leftUp, EnumLineType.EightNeighborhood);
+            Point2D[] points = new Point2D[upSide.Length + rightSide.Length + downSide.Length + leftSide.Length - 4];
             int index = 0;
             for (int i = 1; i < upSide.Length; i++)
             {
@@ -160,8 +160,8 @@ namespace AI.Common.Implements
                 points[index] = leftSide[i];
                 index++;
             }
-            _contour = new AI.Common.Interface.ContourPoints(points);
-            _boundingBox = new RotatedRect(new AI.Common.Interface.Point2D(_center.X, _center.Y), _sideLength, _sideLength, 0);
+            _contour = new ContourPoints(points);
+            _boundingBox = new RotatedRect(new Point2D(_center.X, _center.Y), _sideLength, _sideLength, 0);
         }
 
         #endregion private methods
@@ -212,12 +212,12 @@ namespace AI.Common.Implements
 
         public override string ToString()
         {
-            return AI.Common.Interface.SerializeDeserializeHelper.SerializeToJsonString<Square>(this);
+            return SerializeDeserializeHelper.SerializeToJsonString<Square>(this);
         }
 
         public static Square FromString(string str)
         {
-            return AI.Common.Interface.SerializeDeserializeHelper.DeserializeJsonResult<Square>(str);
+            return SerializeDeserializeHelper.DeserializeJsonResult<Square>(str);
         }
 
         public byte[] ToBytes()
@@ -225,7 +225,7 @@ namespace AI.Common.Implements
             byte[] bs;
             using (MemoryStream ms = new MemoryStream())
             {
-                AI.Common.Interface.AIStreamWriter writer = new AI.Common.Interface.AIStreamWriter(ms);
+                AIStreamWriter writer = new AIStreamWriter(ms);
                 writer.WriteInt(_center.X);
                 writer.WriteInt(_center.Y);
                 writer.WriteFloat(_sideLength);
@@ -240,29 +240,29 @@ namespace AI.Common.Implements
             using (MemoryStream ms = new MemoryStream(bytes))
             {
                 ms.Position = 0;
-                AI.Common.Interface.AIStreamReader reader = new AI.Common.Interface.AIStreamReader(ms);
+                AIStreamReader reader = new AIStreamReader(ms);
                 int centerX = reader.ReadInt();
                 int centerY = reader.ReadInt();
                 float sideLength = reader.ReadFloat();
-                ret = new Square(new AI.Common.Interface.Point2D(centerX, centerY), sideLength);
+                ret = new Square(new Point2D(centerX, centerY), sideLength);
             }
             return ret;
         }
 
-        public override bool InShape(AI.Common.Interface.Point2D point, float distanceTolerance = 0)
+        public override bool InShape(Point2D point, float distanceTolerance = 0)
         {
             base.InShape(point, distanceTolerance); // 判断是否圈选了几何图形
             return point.X <= _rightDown.X + distanceTolerance && point.X >= _leftUp.X - distanceTolerance && point.Y >= _leftUp.Y - distanceTolerance && point.Y <= _rightDown.Y + distanceTolerance;
         }
 
-        public override void DragWholeGeometry(AI.Common.Interface.Point2D dragStartPoint, AI.Common.Interface.Point2D dragEndPoint)
+        public override void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint)
         {
             var moveX = dragEndPoint.X - dragStartPoint.X;
             var moveY = dragEndPoint.Y - dragStartPoint.Y;
-            Center = new AI.Common.Interface.Point2D(_center.X + moveX, _center.Y + moveY);
+            Center = new Point2D(_center.X + moveX, _center.Y + moveY);
         }
 
-        public override AI.Common.Interface.IGeometry Clone()
+        public override IGeometry Clone()
         {
             return new Square(_center, _sideLength);
         }
