@@ -272,25 +272,25 @@ namespace AI.Common.Implements
             int length = _contours.Length;
             for (int i = 1; i < length; i++)
             {
-                Rect temp = _contours[i].BoundingBox();
-                if (temp.Left < left)
+                Rect contourBox = _contours[i].BoundingBox();
+                if (contourBox.Left < left)
                 {
-                    left = temp.Left;
+                    left = contourBox.Left;
                 }
 
-                if (temp.Top < top)
+                if (contourBox.Top < top)
                 {
-                    top = temp.Top;
+                    top = contourBox.Top;
                 }
 
-                if (temp.Right > right)
+                if (contourBox.Right > right)
                 {
-                    right = temp.Right;
+                    right = contourBox.Right;
                 }
 
-                if (temp.Bottom > bottom)
+                if (contourBox.Bottom > bottom)
                 {
-                    bottom = temp.Bottom;
+                    bottom = contourBox.Bottom;
                 }
             }
 
@@ -451,9 +451,9 @@ namespace AI.Common.Implements
             AddContour(_outerContour, -1);
             if (_innerContours != null)
             {
-                foreach (ContourPoints point in _innerContours)
+                foreach (ContourPoints innerContour in _innerContours)
                 {
-                    AddContour(point, 0);
+                    AddContour(innerContour, 0);
                 }
             }
 
