@@ -47,7 +47,7 @@ namespace AI.Common.Implements
     {
         protected ContourPoints _contour = new ContourPoints();
         protected RotatedRect _boundingBox = RotatedRect.Empty;
-        protected GeometryControlPoint[] _controlPoints = System.Array.Empty<GeometryControlPoint>();
+        protected GeometryControlPoint[] _controlPoints = Array.Empty<GeometryControlPoint>();
 
         public abstract void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint);
 
@@ -123,7 +123,7 @@ namespace AI.Common.Implements
         {
             if (_controlPoints == null || _controlPoints.Length == 0)
             {
-                return System.Array.Empty<int>();
+                return Array.Empty<int>();
             }
 
             Dictionary<EnumGeometryControlPointType, float> tolerances = new Dictionary<EnumGeometryControlPointType, float>();
