@@ -84,11 +84,11 @@ namespace AI.Common.Implements
         /// <exception cref="Exception"></exception>
         public static List<byte[]> DeserializeModelDatas(byte[] serializedDatas)
         {
-            MemoryStream ms2 = null;
+            MemoryStream ms = null;
             try
             {
-                ms2 = new MemoryStream(serializedDatas);
-                var reader = new BinaryReader(ms2);
+                ms = new MemoryStream(serializedDatas);
+                var reader = new BinaryReader(ms);
                 List<byte[]> mods = null;
                 var count = reader.ReadInt32();
                 if (count >= 0)
@@ -110,9 +110,9 @@ namespace AI.Common.Implements
                         mods.Add(modelData);
                     }
                 }
-                ms2.Flush();
-                ms2.Close();
-                ms2.Dispose();
+                ms.Flush();
+                ms.Close();
+                ms.Dispose();
                 return mods;
             }
             catch (Exception ex)
