@@ -55,19 +55,19 @@ namespace AI.Common.Implements
             if (_confidenceMapInfo != null)
             {
                 List<IDetectedObject> afterMapResults = new List<IDetectedObject>();
-                foreach (var tmp in results)
+                foreach (var detectedObject in results)
                 {
-                    var label = tmp.Label;
+                    var label = detectedObject.Label;
                     if (_confidenceMapInfo.ContainsKey(label.Index))
                     {
-                        var afterMapConfidence = _confidenceMapInfo[label.Index].CalculateMappedConfidence(tmp.Score);
-                        var afterMapObject = new DetectedObject(tmp.Label, afterMapConfidence,
-                            tmp.BoundingBox, tmp.Contour, tmp.Description, tmp.Measurements);
+                        var afterMapConfidence = _confidenceMapInfo[label.Index].CalculateMappedConfidence(detectedObject.Score);
+                        var afterMapObject = new DetectedObject(detectedObject.Label, afterMapConfidence,
+                            detectedObject.BoundingBox, detectedObject.Contour, detectedObject.Description, detectedObject.Measurements);
                         afterMapResults.Add(afterMapObject);
                     }
                     else
                     {
-                        afterMapResults.Add(tmp);
+                        afterMapResults.Add(detectedObject);
                     }
                 }
 
