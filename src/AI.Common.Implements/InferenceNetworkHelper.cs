@@ -560,7 +560,7 @@ namespace AI.Common.Implements
                     }
                     else
                     {
-                        priorityLevelForPointsInput[nowNum] = (int)labelPriorityLevel[labelIndex];
+                        priorityLevelForPointsInput[nowNum] = labelPriorityLevel[labelIndex];
                     }
                     nowNum++;
                 }
@@ -1047,8 +1047,8 @@ namespace AI.Common.Implements
             int ROIRectLeft = imageMetas.ROIRectLeft;
             int ROIRectTop = imageMetas.ROIRectTop;
 
-            float norm2uniformResizeKx = (float)ROIWidth / (float)MoldWith;
-            float norm2uniformResizeKy = (float)ROIHeight / (float)MoldHeight;
+            float norm2uniformResizeKx = (float)ROIWidth / MoldWith;
+            float norm2uniformResizeKy = (float)ROIHeight / MoldHeight;
 
             int contoursize = contour.Length;
             Point2D[] denormalizedContour = new Point2D[contoursize];
