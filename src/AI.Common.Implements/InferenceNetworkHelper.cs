@@ -926,16 +926,13 @@ namespace AI.Common.Implements
             YoloDetectInput yoloPostProcessInput = new YoloDetectInput();
 
             var detectedResultsHandle = GCHandle.Alloc(detectedResults, GCHandleType.Pinned);
-            IntPtr detectedResultsUnmanagedPointer = detectedResultsHandle.AddrOfPinnedObject();
-            yoloPostProcessInput.AllDetectResult = detectedResultsUnmanagedPointer;
+            yoloPostProcessInput.AllDetectResult = detectedResultsHandle.AddrOfPinnedObject();
 
             var outputResultHandle = GCHandle.Alloc(outputResult, GCHandleType.Pinned);
-            IntPtr outputResultUnmanagedPointer = outputResultHandle.AddrOfPinnedObject();
-            yoloPostProcessInput.OutputResult = outputResultUnmanagedPointer;
+            yoloPostProcessInput.OutputResult = outputResultHandle.AddrOfPinnedObject();
 
             var yoloProcessErrorMsgHandle = GCHandle.Alloc(yoloProcessErrorMsg, GCHandleType.Pinned);
-            IntPtr yoloProcessErrorMsgUnmanagedPointer = yoloProcessErrorMsgHandle.AddrOfPinnedObject();
-            yoloPostProcessInput.ErrorMsg = yoloProcessErrorMsgUnmanagedPointer;
+            yoloPostProcessInput.ErrorMsg = yoloProcessErrorMsgHandle.AddrOfPinnedObject();
 
             yoloPostProcessInput.BoxConfThres = yoloMetas.BoxConfThres;
             yoloPostProcessInput.ClsConfThres = yoloMetas.ClsConfThres;
