@@ -1037,14 +1037,14 @@ namespace AI.Common.Implements
 
             int ROIWidth = imageMetas.ROIRectWidth;
             int ROIHeight = imageMetas.ROIRectHeight;
-            int MoldWith = imageMetas.MoldWidth;
+            int MoldWidth = imageMetas.MoldWidth;
             int MoldHeight = imageMetas.MoldHeight;
             int MoldLeft = imageMetas.MoldLeft;
             int MoldTop = imageMetas.MoldTop;
             int ROIRectLeft = imageMetas.ROIRectLeft;
             int ROIRectTop = imageMetas.ROIRectTop;
 
-            float norm2uniformResizeKx = (float)ROIWidth / MoldWith;
+            float norm2uniformResizeKx = (float)ROIWidth / MoldWidth;
             float norm2uniformResizeKy = (float)ROIHeight / MoldHeight;
 
             int contoursize = contour.Length;
