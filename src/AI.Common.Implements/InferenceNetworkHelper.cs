@@ -396,7 +396,7 @@ namespace AI.Common.Implements
                 return detectedResults;
             }
 
-            List<IDetectedObject> resultsAfterMergy = new List<IDetectedObject>();
+            List<IDetectedObject> resultsAfterMerge = new List<IDetectedObject>();
 
             ContourPoints[] contours = image.ROIs[0].OuterContours;
             var contourSize = contours.Length;
@@ -492,10 +492,10 @@ namespace AI.Common.Implements
                     var geometry = detectedResults[i].BoundingBox;
                     var contour = detectedResults[i].Contour;
                     IDetectedObject detectedObject = new DetectedObject(label, score, geometry, contour);
-                    resultsAfterMergy.Add(detectedObject);
+                    resultsAfterMerge.Add(detectedObject);
                 }
             }
-            return resultsAfterMergy;
+            return resultsAfterMerge;
         }
 
         internal static List<IDetectedObject> SemanticSegmentationPostProcessForFocalContourMerge(ILabelGroup labelGroup, List<IDetectedObject> postProcessResult, MoldedImageMetas imageMetas, Dictionary<int, int> labelPriorityLevel)
@@ -623,7 +623,7 @@ namespace AI.Common.Implements
                 return detectedResults;
             }
 
-            List<IDetectedObject> resultsAfterMergy = new List<IDetectedObject>();
+            List<IDetectedObject> resultsAfterMerge = new List<IDetectedObject>();
 
             var contourSize = extraContours.Length;
             int[] contourPointsSizes = new int[contourSize];
@@ -725,10 +725,10 @@ namespace AI.Common.Implements
                     var geometry = detectedResults[i].BoundingBox;
                     var contour = detectedResults[i].Contour;
                     IDetectedObject detectedObject = new DetectedObject(label, score, geometry, contour);
-                    resultsAfterMergy.Add(detectedObject);
+                    resultsAfterMerge.Add(detectedObject);
                 }
             }
-            return resultsAfterMergy;
+            return resultsAfterMerge;
         }
 
         public static void CheckOnnxModel(InferenceSession inferSession, string[] inputTensorNames, string[] outputTensorNames, List<int[]> inputTensorDimensions, List<int[]> outputTensorDimensions)
