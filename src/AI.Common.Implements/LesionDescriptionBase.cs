@@ -9,7 +9,7 @@ namespace AI.Common.Implements
     public abstract class LesionDescriptionBase : Task
     {
 
-        #region fiels and properties
+        #region fields and properties
         private int _boundBoxOffsetMin = 15; // Minimal offset range of processing band that is used to describe lesion
         private int _boundBoxOffsetMax = 45; // Maximal offset range of processing band that is used to describe lesion
         private double _boundBoxOffsetRatio = 0.15; // Offset ratio of processing band that is used to describe lesion

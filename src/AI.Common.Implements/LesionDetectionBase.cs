@@ -12,7 +12,7 @@ namespace AI.Common.Implements
     public abstract class LesionDetectionBase : Task
     {
 
-        #region fiels and properties
+        #region fields and properties
         protected bool _enableOrganCheck = true; // Control whether need to recognize organ. 
                                                 //If EnableOrganCheck is false, the lesion detection is forced to do, otherwise, the lesion detection can only be done when organs is found in the image.
         #endregion

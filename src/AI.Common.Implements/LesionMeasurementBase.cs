@@ -37,7 +37,7 @@ namespace AI.Common.Implements
         internal static extern void MyLesionAxisProcess(StructCppRoiRect lesionRect, int contourLen, IntPtr contour_points, ref StructCppAxisPoint axisPt);
         #endregion
 
-        #region fiels and properties
+        #region fields and properties
         private int _boundBoxOffsetMin = 15; // Minimal offset of processing band that is used to measure lesion
         private int _boundBoxOffsetMax = 45; // Maximal offset of processing band that is used to measure lesion
         private double _boundBoxOffsetRatio = 0.15; // Offset ratio of processing band that is used to measure lesion

@@ -130,7 +130,7 @@ namespace AI.Common.Implements
 
 
 
-        #region prviate 成员
+        #region private 成员
 
         private readonly int _netImgH;
         private readonly int _netImgW;

@@ -10,7 +10,7 @@ namespace AI.Common.Implements
     public abstract class OrganDescriptionBase : Task
     {
 
-        #region fiels and properties
+        #region fields and properties
         protected bool _enableOrganCheck = true; // Control whether need to recognize organ. 
                                                 //If EnableOrganCheck is false, the organ description is forced to do, otherwise, the organ description can only be done when organs is found in the image.
         #endregion

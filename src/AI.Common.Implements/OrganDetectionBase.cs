@@ -11,7 +11,7 @@ namespace AI.Common.Implements
     /// </summary>
     public abstract class OrganDetectionBase : Task
     {
-        #region fiels and properties
+        #region fields and properties
         protected bool _enableScanPartCheck = true; // Control whether need to recognize scan part. 
                                                    //If EnableScanPartCheck is false, the organ detection is forced to do, otherwise, the organ detection can only be done when scan part is ultrasound.
         #endregion

@@ -290,7 +290,7 @@ namespace AI.Common.Implements
 
         #endregion
 
-        #region Filed
+        #region Field
 
         private Point _apexPoint;
 

@@ -56,7 +56,7 @@ namespace AI.Common.Implements
     [KnownType(typeof(TransverseLongitudinalDiameterMeasurement))]
     public class TransverseLongitudinalDiameterMeasurement : TwoIndependentLengthMeasurementBase
     {
-        #region TowLineBased LengthMeasurementBase
+        #region TwoLineBased LengthMeasurementBase
 
         /// <summary>
         ///横径
