@@ -319,7 +319,7 @@ namespace AI.Common.Implements
         {
             base.InShape(point, distanceTolerance); // 判断是否圈选了几何图形
 
-            return ContourHelper.IsPointInPolygonRayMethod(new Point2D[] { _leftUp, _rightUp, _rightDown, _leftDown }, point);
+            return ContourHelper.IsPointInPolygonRayMethod(new Point2D[] { _leftUp, _rightUp, _rightDown, _leftDown }, point) || OnContour(point, distanceTolerance);
         }
 
         public override void DragWholeGeometry(Point2D dragStartPoint, Point2D dragEndPoint)

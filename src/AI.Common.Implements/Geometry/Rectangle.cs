@@ -176,9 +176,9 @@ namespace AI.Common.Implements
             int halfWidth = (int)(0.5 * _width);
             int halfHeight = (int)(0.5 * _height);
             _leftUp = new Point2D(_center.X - halfWidth, _center.Y - halfHeight);
-            _rightUp = new Point2D(_center.X + halfWidth, _center.Y - halfHeight);
-            _leftDown = new Point2D(_center.X - halfWidth, _center.Y + halfHeight);
-            _rightDown = new Point2D(_center.X + halfWidth, _center.Y + halfHeight);
+            _rightUp = new Point2D(_leftUp.X + (int)_width, _center.Y - halfHeight);
+            _leftDown = new Point2D(_center.X - halfWidth, _leftUp.Y + (int)_height);
+            _rightDown = new Point2D(_rightUp.X, _leftDown.Y);
             Point2D[] upSide = ContourHelper.PointsOnTheLine(_leftUp, _rightUp, EnumLineType.EightNeighborhood);
             Point2D[] rightSide = ContourHelper.PointsOnTheLine(_rightUp, _rightDown, EnumLineType.EightNeighborhood);
             Point2D[] downSide = ContourHelper.PointsOnTheLine(_rightDown, _leftDown, EnumLineType.EightNeighborhood);

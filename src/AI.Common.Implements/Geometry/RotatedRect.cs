@@ -314,7 +314,7 @@ namespace AI.Common.Implements
 
         public override int GetHashCode()
         {
-            return $"{_center.X}-{_center.Y}-{_width:F3}-{_height:F3}-{_angle:F3}".GetHashCode();
+            return $"{_center.X}-{_center.Y}-{_width:F3}-{_height:F3}".GetHashCode();
         }
 
         public override string ToString()

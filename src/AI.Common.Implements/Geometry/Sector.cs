@@ -83,7 +83,7 @@ namespace AI.Common.Implements
             {
                 if (value < 0)
                 {
-                    throw new ArgumentException("AngleSpan", "AngleSpan should be greater than 0.");
+                    throw new ArgumentException("AngleSpan should be greater than 0.", "AngleSpan");
                 }
 
                 if (!MathHelper.AlmostEqual(_angleSpan, value, MathHelper.FloatPrecision))
@@ -122,7 +122,7 @@ namespace AI.Common.Implements
             {
                 if (value < 0)
                 {
-                    throw new ArgumentException("RadiusSpan", "RadiusSpan should be greater than 0.");
+                    throw new ArgumentException("RadiusSpan should be greater than 0.", "RadiusSpan");
                 }
 
                 if (!MathHelper.AlmostEqual(_radiusSpan, value, MathHelper.FloatPrecision))
@@ -358,6 +358,14 @@ namespace AI.Common.Implements
             out double secondTangencyPointX,
             out double secondTangencyPointY)
         {
+            if (endUp.X == startUp.X)
+            {
+                //A vertical line segment: the points lie straight above and below the center
+                firstTangencyPointX = secondTangencyPointX = centerPoint.X;
+                firstTangencyPointY = centerPoint.Y - dis;
+                secondTangencyPointY = centerPoint.Y + dis;
+                return;
+            }
             double p = ((endUp.Y - (double)startUp.Y)) /
                        ((double)endUp.X - startUp.X); //Calculate the slope of the line segment
             double q = centerPoint.Y - p * centerPoint.X; //y-intercept when b = p*x + q
