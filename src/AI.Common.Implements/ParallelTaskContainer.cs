@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -26,7 +27,7 @@ namespace AI.Common.Implements
             //register task processed events
             foreach (var t in tasks)
             {
-                _finishedRequestIds.TryAdd(t.Name, new List<string>());
+                _finishedRequestIds.TryAdd(t.Name, new ConcurrentDictionary<string, byte>());
                 t.NotifyLog += OnTaskLogWrite;
                 t.NotifyProcessFinish += OnTaskProcessFinish;
                 foreach (var k in t.ResultKeyAndLabelGroups.Keys)
@@ -69,7 +70,7 @@ namespace AI.Common.Implements
                             bool finished = true;
                             foreach (var k in subRequestIds.Keys)
                             {
-                                if (!_finishedRequestIds[k].Contains(subRequestIds[k]))
+                                if (!_finishedRequestIds[k].ContainsKey(subRequestIds[k]))
                                 {
                                     finished = false;
                                     break;
@@ -84,7 +85,7 @@ namespace AI.Common.Implements
                         // clear processed flag.
                         foreach (var k in subRequestIds.Keys)
                         {
-                            _finishedRequestIds[k].Remove(subRequestIds[k]);
+                            _finishedRequestIds[k].TryRemove(subRequestIds[k], out _);
                         }
 
                         var processFinishTime = DateTime.Now;
@@ -118,7 +119,7 @@ namespace AI.Common.Implements
         {
             var task = sender as ITaskContainer;
             string requestId = e.Key;//sub task request id
-            _finishedRequestIds[task.Name].Add(requestId);
+            _finishedRequestIds[task.Name].TryAdd(requestId, 0);
         }
 
         /// <summary>

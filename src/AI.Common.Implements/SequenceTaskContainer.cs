@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -26,7 +27,7 @@ namespace AI.Common.Implements
             //register task processed events
             foreach (var t in tasks)
             {
-                _finishedRequestIds.TryAdd(t.Name, new List<string>());
+                _finishedRequestIds.TryAdd(t.Name, new ConcurrentDictionary<string, byte>());
                 t.NotifyLog += OnTaskLogWrite;
                 t.NotifyProcessFinish += OnTaskProcessFinish;
 
@@ -62,11 +63,11 @@ namespace AI.Common.Implements
                         foreach (var t in _tasks)
                         {
                             var subRequestId = t.AddProcessRequest(data);
-                            while (!_finishedRequestIds[t.Name].Contains(subRequestId))
+                            while (!_finishedRequestIds[t.Name].ContainsKey(subRequestId))
                             {
                                 Thread.Sleep(10);
                             }
-                            _finishedRequestIds[t.Name].Remove(subRequestId);
+                            _finishedRequestIds[t.Name].TryRemove(subRequestId, out _);
                         }
 
                         var processFinishTime = DateTime.Now;
@@ -100,7 +101,7 @@ namespace AI.Common.Implements
         {
             var task = sender as ITaskContainer;
             string requestId = e.Key;//sub task request id
-            _finishedRequestIds[task.Name].Add(requestId);
+            _finishedRequestIds[task.Name].TryAdd(requestId, 0);
         }
 
         /// <summary>

@@ -28,7 +28,7 @@ namespace AI.Common.Implements
         protected readonly ManualResetEvent _threadAwakeEvent = new ManualResetEvent(true); // Thread waiting and awaking control
         protected volatile bool _closing = false; // Flag of closing
         protected readonly string _taskContainerName = Guid.NewGuid().ToString(); // Task container name
-        protected ConcurrentDictionary<string, List<string>> _finishedRequestIds = new ConcurrentDictionary<string, List<string>>(); // Process finished request Id list
+        protected ConcurrentDictionary<string, ConcurrentDictionary<string, byte>> _finishedRequestIds = new ConcurrentDictionary<string, ConcurrentDictionary<string, byte>>(); // Process finished request Id set, filled on the sub tasks' threads
         protected Dictionary<string, ILabelGroup> _resultKeyAndLabelGroups = new Dictionary<string, ILabelGroup>(); // Result key to label group list
         protected Thread _processThread; // Process thread
         protected readonly object _processThreadLocker = new object(); // Lets one caller at a time check and start the process thread
@@ -171,6 +171,7 @@ namespace AI.Common.Implements
         /// </summary>
         public virtual void Dispose()
         {
+            if (_closing) return; // released already
             _closing = true;
             _threadAwakeEvent?.Set();
             while (_processThread != null && _processThread.IsAlive)
@@ -182,6 +183,7 @@ namespace AI.Common.Implements
                 _origDatas.TryDequeue(out TaskContainerInput container);
                 OnProcessFinish(new KeyValuePair<string, IInputData>(container.RequestId, container.InputData));
             }
+            _threadAwakeEvent.Dispose();
         }
 
         /// <summary>
