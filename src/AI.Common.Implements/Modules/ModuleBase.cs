@@ -99,10 +99,10 @@ namespace AI.Common.Implements
 
             _taskRequestIdAndProcessIds.TryAdd(taskRequestId, processId);
 
-            ManualResetEvent waitingProcessFinishEvent = new ManualResetEvent(false);
+            ManualResetEventSlim waitingProcessFinishEvent = new ManualResetEventSlim(false); // holds no wait handle, so nothing is left to release
             _waitingProcessFinishEvents.TryAdd(taskRequestId, waitingProcessFinishEvent);
             
-            if(waitingProcessFinishEvent.WaitOne(TimeOutMillisecondsForOneData) == false)
+            if(waitingProcessFinishEvent.Wait(TimeOutMillisecondsForOneData) == false)
             {
                 LogHelper.WarnLog(ModuleName + ".ProcessTimeOut", "TaskRequestId:" + taskRequestId);
                 NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.Warning, "Process time out: taskRequestId = '" + taskRequestId + "', wait time = " + TimeOutMillisecondsForOneData + " ms"));
@@ -141,12 +141,12 @@ namespace AI.Common.Implements
                 throw new ArgumentException("Unexpected processId : " + processId + " .");
             }
 
-            ManualResetEvent waitingProcessFinishEvent = new ManualResetEvent(false);
+            ManualResetEventSlim waitingProcessFinishEvent = new ManualResetEventSlim(false); // holds no wait handle, so nothing is left to release
             _waitingProcessFinishEvents.TryAdd(processId, waitingProcessFinishEvent);
 
             int inputRequestNum = _processingRequests[processId].InputInferRequests.Count;
             int waitingTime = Math.Max(TimeOutMillisecondsForOneData * inputRequestNum, TimeOutMillisecondsForOneProcess);
-            if (!_processingRequests[processId].ProcessFinished() && waitingProcessFinishEvent.WaitOne(waitingTime) == false)
+            if (!_processingRequests[processId].ProcessFinished() && waitingProcessFinishEvent.Wait(waitingTime) == false)
             {
                 LogHelper.WarnLog(ModuleName + ".ProcessTimeOut", "ProcessId:" + processId);
                 NotifyLog?.Invoke(this, new LogEventArgs(EnumLogType.Warning, "Process time out: ProcessId = '" + processId + "', wait time = " + waitingTime + " ms"));
@@ -186,12 +186,12 @@ namespace AI.Common.Implements
                 Thread.Sleep(1);
             }
 
-            var processRequest = _processingRequests[processId];
-            processRequest.UpdateProcessResult(taskRequestId, true, processResult);
+            _processingRequests.TryGetValue(processId, out var processRequest); // null once the process has ended
+            processRequest?.UpdateProcessResult(taskRequestId, true, processResult);
 
             LogHelper.InfoLog("AIModule.OnTaskProcessFinish:", "ProcessId:" + processId, "TaskRequestId:" + taskRequestId);
 
-            if (processRequest.IsAsync(taskRequestId) == false)
+            if (processRequest?.IsAsync(taskRequestId) == false)
             {
                 while (!_waitingProcessFinishEvents.ContainsKey(taskRequestId))
                 {
@@ -204,7 +204,7 @@ namespace AI.Common.Implements
                 waitingEvent.Set();
             }
 
-            if (processRequest.ProcessFinished() && _waitingProcessFinishEvents.TryGetValue(processId, out var processFinishEvent))
+            if (processRequest?.ProcessFinished() == true && _waitingProcessFinishEvents.TryGetValue(processId, out var processFinishEvent))
             {
                 processFinishEvent.Set();
             }
@@ -231,7 +231,7 @@ namespace AI.Common.Implements
         internal ConcurrentDictionary<string, ProcessRequestInfo> _processingRequests = new ConcurrentDictionary<string, ProcessRequestInfo>();
 
         internal ConcurrentDictionary<string, string> _taskRequestIdAndProcessIds = new ConcurrentDictionary<string, string>();
-        internal ConcurrentDictionary<string, ManualResetEvent> _waitingProcessFinishEvents = new ConcurrentDictionary<string, ManualResetEvent>();
+        internal ConcurrentDictionary<string, ManualResetEventSlim> _waitingProcessFinishEvents = new ConcurrentDictionary<string, ManualResetEventSlim>();
 
         protected volatile bool _disposing = false;
 
