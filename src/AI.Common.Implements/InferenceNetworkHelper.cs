@@ -174,7 +174,7 @@ namespace AI.Common.Implements
             var data = System.IO.File.ReadAllBytes(netFilePath);
             if (!string.Equals(CryptoHelper.ComputeHashCode(data), netHashCode))
             {
-                throw new ArgumentException( "netFilePath", "Unexpected parameter data file(" + netFilePath +  ") for the current version of AIDiagSystem");
+                throw new ArgumentException("Unexpected parameter data file(" + netFilePath +  ") for the current version of AIDiagSystem", "netFilePath");
             }
             return CryptoHelper.AESDecrypt(data);
         }

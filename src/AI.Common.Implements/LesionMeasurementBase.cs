@@ -141,10 +141,15 @@ namespace AI.Common.Implements
                 IntPtr contourPointsPtr = contourHandle.AddrOfPinnedObject();
 
                 StructCppAxisPoint axisPt = new StructCppAxisPoint();
-                MyLesionAxisProcess(roiRect, contourLen, contourPointsPtr, ref axisPt);
-
-                if (imageHandle.IsAllocated) imageHandle.Free();
-                if (contourHandle.IsAllocated) contourHandle.Free();
+                try
+                {
+                    MyLesionAxisProcess(roiRect, contourLen, contourPointsPtr, ref axisPt);
+                }
+                finally
+                {
+                    if (imageHandle.IsAllocated) imageHandle.Free();
+                    if (contourHandle.IsAllocated) contourHandle.Free();
+                }
 
                 // Single instance
                 IMeasurement measurement = new TransverseLongitudinalDiameterMeasurement(new Line(axisPt.horizonPt1, axisPt.horizonPt2), new Line(axisPt.verticalPt1, axisPt.verticalPt2));

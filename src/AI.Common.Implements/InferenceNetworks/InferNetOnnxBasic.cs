@@ -41,7 +41,7 @@ public abstract class InferNetOnnxBasic : InferNetBasic
         }
 
         _numCPU = numCPU;
-        SessionOptions option = new SessionOptions();
+        using SessionOptions option = new SessionOptions();
         option.InterOpNumThreads = numCPU;
         option.IntraOpNumThreads = numCPU;
         lock (_modelLocker)
@@ -61,22 +61,22 @@ public abstract class InferNetOnnxBasic : InferNetBasic
             _outputTensorNames = new string[] { _outputVariableName };
             InferenceNetworkHelper.CheckOnnxModel(_inferSession , _inputTensorNames, _outputTensorNames,
                 inputShapes, outputShapes);
+
+            int outputSize = 1;
+            foreach (var item in _outputVariableShape)
+            {
+                outputSize *= item;
+            }
+
+            _detectedResultData = new float[outputSize];
+
+            var inputTensor = new DenseTensor<float>(_moldedImage.DataBuffer, _inputVariableShape);
+            var outputTensor = new DenseTensor<float>(_detectedResultData, _outputVariableShape);
+            _inputValue = FixedBufferOnnxValue.CreateFromTensor(inputTensor);
+            _outputValue = FixedBufferOnnxValue.CreateFromTensor(outputTensor);
+            _inputValues = new FixedBufferOnnxValue[] { _inputValue };
+            _outputValues = new FixedBufferOnnxValue[] { _outputValue };
         }
-
-        int outputSize = 1;
-        foreach (var item in _outputVariableShape)
-        {
-            outputSize *= item;
-        }
-
-        _detectedResultData = new float[outputSize];
-
-        var inputTensor = new DenseTensor<float>(_moldedImage.DataBuffer, _inputVariableShape);
-        var outputTensor = new DenseTensor<float>(_detectedResultData, _outputVariableShape);
-        _inputValue = FixedBufferOnnxValue.CreateFromTensor(inputTensor);
-        _outputValue = FixedBufferOnnxValue.CreateFromTensor(outputTensor);
-        _inputValues = new FixedBufferOnnxValue[] { _inputValue };
-        _outputValues = new FixedBufferOnnxValue[] { _outputValue };
             
         _trainedModel = new byte[trainedNetwork.Length];
         System.Buffer.BlockCopy(trainedNetwork, 0, _trainedModel, 0, trainedNetwork.Length);
@@ -118,7 +118,7 @@ public abstract class InferNetOnnxBasic : InferNetBasic
 
     protected virtual void ConstructClonedModelRelatedVariables(byte[] trainedModel,int numCpu)
     {
-        SessionOptions option = new SessionOptions();
+        using SessionOptions option = new SessionOptions();
         option.InterOpNumThreads = numCpu;
         option.IntraOpNumThreads = numCpu;
         _numCPU = numCpu;
