@@ -28,7 +28,7 @@ namespace AI.Common.Implements
                     }
                 }
 
-                _descriptions = (Dictionary<string, string>)value;
+                _descriptions = value.ToDictionary(d => d.Key, d => d.Value);
             }
         }
 

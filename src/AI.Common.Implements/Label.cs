@@ -97,7 +97,7 @@ namespace AI.Common.Implements
 
         public override int GetHashCode()
         {
-            return $"{this._name}-{this._index}-{this._groupName}-{this._extraInfos}".GetHashCode();
+            return $"{this._name}-{this._index}-{this._groupName}-{this._extraInfos?.Count}".GetHashCode();
         }
 
         #region IEquatable<>

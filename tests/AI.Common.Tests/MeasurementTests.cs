@@ -122,7 +122,7 @@ namespace AI.Common.Tests
             Assert.Equal(ExpectedVolume, Volume((LongAxisLeftVentricleVolumeMeasurement)built.Clone()), 9);
 
             var set = new LongAxisLeftVentricleVolumeMeasurement { ApexPoint = new Point(50, 0), BottomLine = Bottom(), Slices = Slices() };
-            Assert.Equal(0, Volume(set));
+            Assert.Null(set.LeftVentricleVolume);
             set.CmPerPixel = 0.1;
             Assert.Equal(ExpectedVolume, Volume(set), 9);
             Assert.Same(set.Slices[1], set.MeasureMarks[3]);

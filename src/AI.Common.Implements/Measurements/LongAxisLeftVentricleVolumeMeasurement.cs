@@ -138,7 +138,7 @@ namespace AI.Common.Implements
             }
             _measureMarks[0] = _apexPoint;
 
-            if ((_cmPerPixel > 0 && _apexPoint != null) || _bottomLine != null || (_slices != null && _slices.Length > 0))
+            if (_cmPerPixel > 0 && _apexPoint != null && _bottomLine != null && _slices != null && _slices.Length > 0)
             {
                 var volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
                 _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
@@ -163,7 +163,7 @@ namespace AI.Common.Implements
             }
             _measureMarks[1] = _bottomLine;
 
-            if ((_cmPerPixel > 0 && _apexPoint != null) || _bottomLine != null || (_slices != null && _slices.Length > 0))
+            if (_cmPerPixel > 0 && _apexPoint != null && _bottomLine != null && _slices != null && _slices.Length > 0)
             {
                 var volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
                 _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
@@ -192,7 +192,7 @@ namespace AI.Common.Implements
                 _measureMarks[2 + i] = _slices[i];
             }
 
-            if ((_cmPerPixel > 0 && _apexPoint != null) || _bottomLine != null || (_slices != null && _slices.Length > 0))
+            if (_cmPerPixel > 0 && _apexPoint != null && _bottomLine != null && _slices != null && _slices.Length > 0)
             {
                 var volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
                 _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
@@ -271,7 +271,7 @@ namespace AI.Common.Implements
                 _sliceCount = newSliceCount;
             }
 
-            if ((_cmPerPixel > 0 && _apexPoint != null) || _bottomLine != null || (_slices != null && _slices.Length > 0))
+            if (_cmPerPixel > 0 && _apexPoint != null && _bottomLine != null && _slices != null && _slices.Length > 0)
             {
                 var volume = CalculateLeftVentricleVolume(_apexPoint, _bottomLine, _slices, _cmPerPixel);
                 _volume = new VolumeMeasureValue(volume, EnumMeasureUnitNames.CubicCentimeter);
